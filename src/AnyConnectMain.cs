@@ -5,7 +5,6 @@ using System.IO;
 using System.Timers;
 using System.Security.Principal;
 using Microsoft.Win32;
-using acumbrellanetlistmgr;
 
 namespace Core
 {
@@ -547,7 +546,7 @@ namespace Core
             }
 
 
-            _registration = new DeviceRegistration(_logging, _workingDirectory, _transport, serviceBeacon: null, deviceKeyProvider: _deviceKeyProvider, nicWatcher: _nicWatcher, hostagentVersion: _anyConnectVersion);
+            _registration = new DeviceRegistration(_logging, _workingDirectory, _transport, migrator: null, deviceKeyProvider: _deviceKeyProvider, nicWatcher: _nicWatcher, anyConnectVersion: _anyConnectVersion);
             _registration.deviceRegistrationCompleted += new DeviceRegistration.DeviceRegistrationCompleted(DeviceRegistrationCompleted);
             // Subscribed before registration starts, and removed in Stop. The handler tolerates a
             // null _ipProtection until registration completes.

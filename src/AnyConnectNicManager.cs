@@ -701,7 +701,7 @@ namespace Core
 
 
         public NicDefaultsStore GetNicDefaultsStore() { return null; }
-        public DnsRedirectionChoice GetRedirectionChoice(string id, AddressFamily af)
+        public static DnsRedirectionChoice GetRedirectionChoice(string id, AddressFamily af)
         {
             return DnsRedirectionChoice.Unknown;
         }

@@ -48,6 +48,7 @@ namespace Core
         int _syncErrorCount;
 		bool _lastNetworkDisable;
 		BeaconConfig _lastBeaconConfig;
+		DateTime _lastBeaconFileUpdate = DateTime.MinValue;
 		TelemetryConfig _lastTelemetryConfig;
 		bool _supportIpProtection;
 		RoamingDeviceProfileResponseData _roamingProfile;
@@ -294,6 +295,24 @@ namespace Core
         public string OrgID
         {
             get { return _orgInfo.OrganizationId;  }
+        }
+
+        public bool HasOrgData()
+        {
+            return _orgInfo != null;
+        }
+
+        public bool HaveDeviceId()
+        {
+            return _config != null && !string.IsNullOrEmpty(_config.DeviceId);
+        }
+
+        /// <summary>
+        /// Called by the log appender when a rotated beacon log has been handed on.
+        /// </summary>
+        public void SetLastBeaconFileUpdate(DateTime when)
+        {
+            _lastBeaconFileUpdate = when;
         }
 
 		private bool workthread_SynchronizeHelper()

@@ -225,9 +225,9 @@ namespace Core
             // separate --encryption flag below instead of being encoded in the address.
             args.Append(" --resolverAddress=").Append(p.resolverAddress);
 
-            // Only the Normal state encrypts. Transparent and any other state run with
+            // Only the Encrypted state encrypts. Transparent and any other state run with
             // --encryption=none.
-            if (ProxyState.Normal == p.state)
+            if (ProxyState.Encrypted == p.state)
             {
                 args.Append(" --encryption=standard");
             }
@@ -340,14 +340,14 @@ namespace Core
                 exeDir, workingDirectory, logger,
                 System.Net.Sockets.AddressFamily.InterNetwork,
                 "127.0.0.1", // Loopback IPv4
-                OpenDNSResolverAddressV4)
+                PririRenResolverAddressV4)
         {
             // When no primary resolvers are supplied, the service's own IPv4 address is used, so
             // the list always has at least one entry. Its first entry is the resolver handed to
             // the proxy.
             if (primaryResolvers == null || primaryResolvers.Length == 0)
             {
-                primaryResolvers = new string[] { OpenDNSResolverAddressV4 };
+                primaryResolvers = new string[] { PririRenResolverAddressV4 };
             }
             // Null is turned into an empty array, so callers can iterate the secondary list
             // without a null check.
@@ -404,12 +404,12 @@ namespace Core
                 exeDir, workingDirectory, logger,
                 System.Net.Sockets.AddressFamily.InterNetworkV6,
                 "::1", // Loopback IPv6
-                OpenDNSResolverAddressV6)
+                PririRenResolverAddressV6)
         {
             // The IPv6 default mirrors the IPv4 class, using the IPv6 service address.
             if (primaryResolvers == null || primaryResolvers.Length == 0)
             {
-                primaryResolvers = new string[] { OpenDNSResolverAddressV6 };
+                primaryResolvers = new string[] { PririRenResolverAddressV6 };
             }
 
             _primaryResolverCandidates = primaryResolvers;
@@ -459,13 +459,13 @@ namespace Core
                 exeDir, workingDirectory, logger,
                 System.Net.Sockets.AddressFamily.InterNetwork,
                 "127.0.0.1", // Loopback IPv4
-                OpenDNSResolverAddressV4)
+                PririRenResolverAddressV4)
         {
             // When no primary resolvers are supplied, the service's own IPv4 address is used, so
             // the first entry always exists.
             if (primaryResolvers == null || primaryResolvers.Length == 0)
             {
-                primaryResolvers = new string[] { OpenDNSResolverAddressV4 };
+                primaryResolvers = new string[] { PririRenResolverAddressV4 };
             }
             // Null is turned into an empty array so that iteration is safe.
             if (secondaryResolvers == null)
@@ -519,12 +519,12 @@ namespace Core
                 exeDir, workingDirectory, logger,
                 System.Net.Sockets.AddressFamily.InterNetworkV6,
                 "::1", // Loopback IPv6
-                OpenDNSResolverAddressV6)
+                PririRenResolverAddressV6)
         {
             // The IPv6 default mirrors the IPv4 class, using the IPv6 service address.
             if (primaryResolvers == null || primaryResolvers.Length == 0)
             {
-                primaryResolvers = new string[] { OpenDNSResolverAddressV6 };
+                primaryResolvers = new string[] { PririRenResolverAddressV6 };
             }
 
             _primaryResolverCandidates = primaryResolvers;

@@ -15,7 +15,7 @@ namespace Core
     public class DnsProbeResult
     {
         public bool isBehindVa;
-        public bool isOpenDNSAvailable;
+        public bool isPririRenAvailable;
         public int txtRecordCount;
         public bool foundDeviceId;
         public string bundleId = string.Empty;
@@ -273,7 +273,7 @@ namespace Core
             return false;
         }
 
-        public bool IsOpenDNSResolver(ILogging logger, string dnsIpAddress, ushort destPort)
+        public bool IsPririRenResolver(ILogging logger, string dnsIpAddress, ushort destPort)
         {
             try
             {
@@ -516,12 +516,12 @@ namespace Core
                     // prefix that fits, so "originid" is read together with "id".
                     if (record.StartsWith("device "))
                     {
-                        result.isOpenDNSAvailable = true;
+                        result.isPririRenAvailable = true;
                         result.foundDeviceId = true;
                     }
                     else if (record == "name opendnscache")
                     {
-                        result.isOpenDNSAvailable = true;
+                        result.isPririRenAvailable = true;
                     }
                     else if (record.StartsWith("appliance id"))
                     {
@@ -587,8 +587,8 @@ namespace Core
                 }
 
                 // This overwrites the flags set inside the loop. A record such as "name
-                // opendnscache" alone therefore leaves isOpenDNSAvailable false.
-                result.isOpenDNSAvailable = hasDevice || hasOrgid || hasOrganizationId || hasBasionPoint || hasOriginId || hasDC3Id;
+                // opendnscache" alone therefore leaves isPririRenAvailable false.
+                result.isPririRenAvailable = hasDevice || hasOrgid || hasOrganizationId || hasBasionPoint || hasOriginId || hasDC3Id;
 
                 return result;
 

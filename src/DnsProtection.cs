@@ -1,4 +1,3 @@
-using Umbrella.NetListMgr;
 using System;
 using System.Collections.Generic;
 using System.IO;

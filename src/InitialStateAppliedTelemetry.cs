@@ -1,4 +1,3 @@
-using Common;
 using System.Diagnostics;
 using System.Threading;
 

@@ -6,7 +6,6 @@ using System.Net.NetworkInformation;
 using System.ServiceModel;
 using System.Collections;
 using System.Management;
-using DriverAbstraction;
 using System.Linq;
 
 namespace Core

@@ -15,6 +15,7 @@ namespace Core
         TRACE = 6,
         VERBOSE = 7,
         ALL = 8,
-        OFF = 9
+        OFF = 9,
+        ALWAYS = 10
     }
 }

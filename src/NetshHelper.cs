@@ -49,12 +49,6 @@ namespace Core {
 		}
 	}
 
-	public interface INetshHelper {
-		bool setStaticDns6(string networkName, string dnsAddress, out int exitCode, out string[] outputLines);
-		bool addStaticDns6(string networkName, string dnsAddress, out int exitCode, out string[] outputLines);
-		bool setDhcpDns6(string networkName, out int exitCode, out string[] outputLines);
-		bool showIPv6Dns(string networkName, out int exitCode, out string[] outputLines);
-	}
 
 	public class NetshHelper : INetshHelper {
 		private readonly string _exe;

@@ -9,7 +9,6 @@ using Microsoft.Win32;
 using System.Text;
 using System.ComponentModel;
 using System.Net;
-using Pelnevia.NetListManager;
 using System.Security.Principal;
 
 namespace Core

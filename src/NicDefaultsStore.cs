@@ -688,7 +688,7 @@ namespace Core
                     {
                         foreach (var kv in cached4)
                         {
-                            if (NicManager.GetRedirectionChoice(kv.Key, AddressFamily.InterNetwork) != DnsRedirectionChoice.UseDefault)
+                            if (AnyConnectNicManager.GetRedirectionChoice(kv.Key, AddressFamily.InterNetwork) != DnsRedirectionChoice.UseDefault)
                             {
                                 allDetails.Add(kv.Value);
                             }
@@ -698,7 +698,7 @@ namespace Core
                     {
                         foreach (var kv in cached6)
                         {
-                            if (NicManager.GetRedirectionChoice(kv.Key, AddressFamily.InterNetworkV6) != DnsRedirectionChoice.UseDefault)
+                            if (AnyConnectNicManager.GetRedirectionChoice(kv.Key, AddressFamily.InterNetworkV6) != DnsRedirectionChoice.UseDefault)
                             {
                                 allDetails.Add(kv.Value);
                             }
@@ -789,7 +789,7 @@ namespace Core
                 {
                     foreach (var kv in _cached4)
                     {
-                        if (NicManager.GetRedirectionChoice(kv.Key, AddressFamily.InterNetwork) != DnsRedirectionChoice.UseDefault)
+                        if (AnyConnectNicManager.GetRedirectionChoice(kv.Key, AddressFamily.InterNetwork) != DnsRedirectionChoice.UseDefault)
                         {
                             allDetails.Add(kv.Value);
                         }
@@ -799,7 +799,7 @@ namespace Core
                 {
                     foreach (var kv in _cached6)
                     {
-                        if (NicManager.GetRedirectionChoice(kv.Key, AddressFamily.InterNetworkV6) != DnsRedirectionChoice.UseDefault)
+                        if (AnyConnectNicManager.GetRedirectionChoice(kv.Key, AddressFamily.InterNetworkV6) != DnsRedirectionChoice.UseDefault)
                         {
                             allDetails.Add(kv.Value);
                         }

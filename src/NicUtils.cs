@@ -51,7 +51,7 @@ namespace Core
                 }
                 description = nic.Description;
                 name = nic.Name;
-                foreach (System.Net.NetworkInformation.IGatewayIPAddressInformation address in nic.GetIPProperties().GatewayAddresses)
+                foreach (IGatewayIPAddressInformation address in nic.GetIPProperties().GatewayAddresses)
                 {
                     if (address.Address.AddressFamily == forFamily)
                     {

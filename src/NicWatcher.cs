@@ -2,7 +2,6 @@ using System;
 using System.Net.NetworkInformation;
 using System.Threading;
 using System.Collections.Generic;
-using acumbrella.netlist.mgr;
 
 namespace Core
 {

@@ -14,7 +14,6 @@ using System.Collections.Generic;
 using log4net;
 using log4net.Layout;
 using System.ServiceProcess;
-using NetListMgr;
 using System.Resources;
 using System.Linq;
 using System.Management;

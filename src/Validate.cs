@@ -1,4 +1,3 @@
-using acDevice;
 using System;
 using System.Linq;
 

@@ -120,6 +120,11 @@ namespace Core
             Stop(null);
         }
 
+        public void ScheduleTask(Action task, String taskName)
+        {
+            ScheduleTask(task, taskName, false);
+        }
+
         public void ScheduleTask(Action task, String taskName, Boolean waitForCompletion)
         {
             if (_stop) { return; }

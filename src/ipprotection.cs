@@ -75,7 +75,7 @@ namespace Core
         /// millisecond values.
         /// </summary>
         private const double NewProfileDelay = 3 * 1000 * 60;   // 3 minutes (in millisec)
-        private const double ProbeInterval = 30000;             // 30 seconds (in millisec)
+        internal const double ProbeInterval = 30000;             // 30 seconds (in millisec)
         private const double ListDownloadInterval = 900000;     // 15 minutes (in millisec)
         private const double ConnectionWatchTimeout = 1000 * 30;
         private const string ClientInjectionsFileName = "client_routes.conf";

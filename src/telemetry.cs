@@ -148,6 +148,9 @@ namespace Core
         [DataMember(Name = "telemetryConfig")]
         public TelemetryConfig TelemetryConfig { get; set; }
 
+        [DataMember(Name = "enableIPv4IPv6SingleDualStackDNS")]
+        public DnsNetworkStackOption EnableIPv4IPv6SingleDualStackDNS { get; set; }
+
         [DataMember(Name = "customerNetworkProbeName")]
         public string CustomerNetworkProbeName { get; set; }
 

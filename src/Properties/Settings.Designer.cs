@@ -12,5 +12,14 @@ namespace Core.Properties {
                 return defaultInstance;
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        public string ApiRoot {
+            get {
+                return ((string)(this["ApiRoot"]));
+            }
+        }
     }
 }
