@@ -173,10 +173,12 @@ namespace Core
                     _nicWatcher.AdapterChangeEvent -= adapterChangeOccured;
                 }
                 _fileSystemWatcher.EnableRaisingEvents = false;
-                if (_workthread.IsAlive)
-                {
-                    _workthread.Stop();
-                }
+            }
+            // Stopping waits for the work thread, which takes _registrationLock itself, so the
+            // lock is released first.
+            if (_workthread.IsAlive)
+            {
+                _workthread.Stop();
             }
         }
 
