@@ -247,7 +247,8 @@ namespace Core
                             if (NicUtils.IPAddressMatchesCidr(customIPAddress, c_ipv4_east1, c_ipv4_east_netmask)
                                 || NicUtils.IPAddressMatchesCidr(customIPAddress, c_ipv4_east2, c_ipv4_east_netmask)
                                 || NicUtils.IPAddressMatchesCidr(customIPAddress, c_ipv4_west1, c_ipv4_west_netmask)
-                                || NicUtils.IPAddressMatchesCidr(customIPAddress, c_ipv4_west2, c_ipv4_west_netmask))
+                                || NicUtils.IPAddressMatchesCidr(customIPAddress, c_ipv4_west2, c_ipv4_west_netmask)
+                                || IPAddress.IsLoopback(customIPAddress))
                             {
                                 c_ipv4_useastResults.Add(customIPAddress.ToString());
                             }
@@ -264,7 +265,8 @@ namespace Core
                             if (NicUtils.IPAddressMatchesCidr(customIPAddress, c_ipv6_east1, c_ipv6_east_netmask)
                                 || NicUtils.IPAddressMatchesCidr(customIPAddress, c_ipv6_east2, c_ipv6_east_netmask)
                                 || NicUtils.IPAddressMatchesCidr(customIPAddress, c_ipv6_west1, c_ipv6_west_netmask)
-                                || NicUtils.IPAddressMatchesCidr(customIPAddress, c_ipv6_west2, c_ipv6_west_netmask))
+                                || NicUtils.IPAddressMatchesCidr(customIPAddress, c_ipv6_west2, c_ipv6_west_netmask)
+                                || IPAddress.IsLoopback(customIPAddress))
                             {
                                 c_ipv6_useastResults.Add(customIPAddress.ToString());
                             }

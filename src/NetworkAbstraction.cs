@@ -419,7 +419,7 @@ namespace Core
                     }
                 }
             }
-            catch (ManagementException ex)
+            catch (Exception ex) when (ex is ManagementException || ex is NotImplementedException)
             {
                 log.LogTrace("GetUnifiedDnsSuffixList exception: {0}", ex);
             }
