@@ -29,29 +29,30 @@ namespace Core.Tests
     }
 
     /// <summary>
-    /// The cloud service's stand-in (stubs/cloud), run as its own process on 127.0.0.1.
+    /// A stand-in from stubs/, run under mono as its own process; ready once it accepts TCP
+    /// connections on the given address and port.
     /// </summary>
-    public class CloudStandIn : IDisposable
+    public class StandIn : IDisposable
     {
-        public const int Port = 18181;
-        public readonly string PolicyFile;
-        public readonly string StateDirectory;
+        private readonly string _exe;
+        private readonly string _arguments;
+        private readonly string _address;
+        private readonly int _port;
         private Process _process;
         private readonly System.Text.StringBuilder _log = new System.Text.StringBuilder();
 
-        public CloudStandIn(string policyJson)
+        public StandIn(string exe, string arguments, string address, int port)
         {
-            string dir = PluginRun.NewFolder();
-            PolicyFile = Path.Combine(dir, "policy.json");
-            StateDirectory = Path.Combine(dir, "state");
-            File.WriteAllText(PolicyFile, policyJson);
+            _exe = Path.Combine(Path.GetDirectoryName(typeof(StandIn).Assembly.Location), exe);
+            _arguments = arguments;
+            _address = address;
+            _port = port;
             Start();
         }
 
         public void Start()
         {
-            string exe = Path.Combine(Path.GetDirectoryName(typeof(CloudStandIn).Assembly.Location), "Cloud.exe");
-            _process = Process.Start(new ProcessStartInfo("mono", string.Format("\"{0}\" --port {1} --policy \"{2}\" --state \"{3}\"", exe, Port, PolicyFile, StateDirectory))
+            _process = Process.Start(new ProcessStartInfo("mono", "\"" + _exe + "\" " + _arguments)
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
@@ -65,13 +66,13 @@ namespace Core.Tests
             {
                 try
                 {
-                    using (new TcpClient("127.0.0.1", Port)) { return true; }
+                    using (new TcpClient(_address, _port)) { return true; }
                 }
                 catch (SocketException)
                 {
                     return false;
                 }
-            }), "the cloud stand-in did not start: " + _log);
+            }), _exe + " did not start: " + Log);
         }
 
         /// <summary>
@@ -82,15 +83,6 @@ namespace Core.Tests
             get { lock (_log) { return _log.ToString(); } }
         }
 
-        /// <summary>
-        /// The last sync request body the stand-in kept for the device.
-        /// </summary>
-        public string LastSyncBody(string deviceId)
-        {
-            string file = Path.Combine(StateDirectory, "sync-" + deviceId + ".json");
-            return File.Exists(file) ? File.ReadAllText(file) : string.Empty;
-        }
-
         public void Dispose()
         {
             if (!_process.HasExited)
@@ -98,6 +90,42 @@ namespace Core.Tests
                 _process.Kill();
             }
             _process.WaitForExit();
+        }
+    }
+
+    /// <summary>
+    /// The cloud service's stand-in (stubs/cloud) on 127.0.0.1, serving the policy a test gives.
+    /// </summary>
+    public class CloudStandIn : StandIn
+    {
+        public const int Port = 18181;
+        public readonly string PolicyFile;
+        public readonly string StateDirectory;
+
+        public CloudStandIn(string policyJson) : this(PluginRun.NewFolder(), policyJson)
+        {
+        }
+
+        private CloudStandIn(string dir, string policyJson)
+            : base("Cloud.exe", string.Format("--port {0} --policy \"{1}\" --state \"{2}\"", Port, WritePolicy(dir, policyJson), Path.Combine(dir, "state")), "127.0.0.1", Port)
+        {
+            PolicyFile = Path.Combine(dir, "policy.json");
+            StateDirectory = Path.Combine(dir, "state");
+        }
+
+        private static string WritePolicy(string dir, string policyJson)
+        {
+            File.WriteAllText(Path.Combine(dir, "policy.json"), policyJson);
+            return Path.Combine(dir, "policy.json");
+        }
+
+        /// <summary>
+        /// The last sync request body the stand-in kept for the device.
+        /// </summary>
+        public string LastSyncBody(string deviceId)
+        {
+            string file = Path.Combine(StateDirectory, "sync-" + deviceId + ".json");
+            return File.Exists(file) ? File.ReadAllText(file) : string.Empty;
         }
     }
 
