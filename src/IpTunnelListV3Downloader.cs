@@ -112,6 +112,7 @@ namespace Core {
 			if (downloadedChecksum == _hash) {
 				matchedHash = true;
 				_logger.LogTrace("{0}: skip processing same ipblock data ({1})", _label, _hash);
+				black = BlackList; grey = GreyList; curated = CuratedList;
 				return true;
 			}
 
@@ -271,6 +272,7 @@ namespace Core {
 						HasData = true;
 						newData = true;
 						gotData = true;
+						blacklist = BlackList; greylist = GreyList; curatedlist = CuratedList;
 						// We need to pull in server header so that we keep the server_id current during a sync with no changes
 						if (headers.ContainsKey(XServerId)) {
 							serverId = headers[XServerId];

@@ -922,7 +922,7 @@ namespace Core
                 // The returned "injected" set holds both the client routes and every curated
                 // entry. The route-injected callback uses it to skip routes that already came from
                 // a list.
-                injected.UnionWith(IpTunnelListV3Downloader.ListAsSet(curated));
+                injected.UnionWith(curated.Split(new char[] { '\n' }, StringSplitOptions.RemoveEmptyEntries));
                 _logger.LogDebug("DownloadTunnelListsV3 returning true");
                 return true;
             }
@@ -2814,7 +2814,7 @@ TryNextAlternateOnFail=1
 
         private void IpBlockingLogTelemetry(string logline)
         {
-            return;
+            _tlogger.Log(logline);
         }
     }
 }

@@ -41,8 +41,7 @@ namespace Core.Tests
         /// </summary>
         private static void WithProtection(string policy, Action<CloudStandIn, PluginRun> test)
         {
-            Assert.True(File.ReadAllText("/etc/resolv.conf").Contains("nameserver 192.0.2.53"),
-                "DNS protection's tests run inside the network stand-in: bash tests/run.sh");
+            PluginRun.RequireNetworkStandIn();
             using (CloudStandIn cloud = new CloudStandIn(policy))
             using (new StandIn("Resolver.exe", "--listen 127.0.0.2:53 --listen 127.0.0.2:443 --zone zone.txt", "127.0.0.2", 443))
             using (PluginRun run = new PluginRun(OrgInfo, "Disable6", "ForceIpBlockOff"))

@@ -150,6 +150,15 @@ namespace Core.Tests
             return dir;
         }
 
+        /// <summary>
+        /// Tests whose DNS queries must stay on this machine run inside the network stand-in.
+        /// </summary>
+        public static void RequireNetworkStandIn()
+        {
+            Assert.True(File.ReadAllText("/etc/resolv.conf").Contains("nameserver 192.0.2.53"),
+                "this test runs inside the network stand-in: bash tests/run.sh");
+        }
+
         public static bool WaitFor(Func<bool> condition, int seconds = 30)
         {
             Stopwatch watch = Stopwatch.StartNew();

@@ -1,0 +1,58 @@
+using System.IO;
+using System.Linq;
+using Xunit;
+using ErcError = Core.AnyConnectAPI.ErcError;
+
+namespace Core.Tests
+{
+    /// <summary>
+    /// What a policy sets off besides DNS protection: diagnostics uploaded through the beacon, and
+    /// the roaming profile provisioned for IP protection and handed to the host.
+    /// </summary>
+    public class PolicyJobsTests
+    {
+        [Fact]
+        public void DiagnosticReportIsRunAndUploaded()
+        {
+            PluginRun.RequireNetworkStandIn();
+            string policy = "{\"syncInterval\":0.05,\"logLevel\":\"DEBUG\",\"runDiagnostic\":true,\"runDiagnosticDomain\":\"intranet.example.test\"," +
+                "\"beaconConfig\":{\"apiUrl\":\"http://127.0.0.1:" + CloudStandIn.Port + "/beacon\"}}";
+            using (CloudStandIn cloud = new CloudStandIn(policy))
+            using (PluginRun run = new PluginRun())
+            {
+                Assert.Equal(ErcError.Success, run.Api.Start());
+                string uploads = Path.Combine(cloud.StateDirectory, "uploads", "1234567");
+                Assert.True(PluginRun.WaitFor(() => Directory.Exists(uploads) && Directory.GetFiles(uploads, "diagnostic-*", SearchOption.AllDirectories).Any(), 60),
+                    run.DataFile("acumbrellaplugin.log"));
+
+                string report = File.ReadAllText(Directory.GetFiles(uploads, "diagnostic-*", SearchOption.AllDirectories)[0]);
+                Assert.Contains(Path.Combine(uploads, run.DeviceId), Directory.GetDirectories(uploads));
+                Assert.Contains("192.0.2.110", report);
+                Assert.Contains("acumbrellaplugin.log", report);
+                Assert.Contains("executing diagnostics", run.DataFile("acumbrellaplugin.log"));
+            }
+        }
+
+        [Fact]
+        public void RoamingProfileIsProvisionedOnceKeptEncryptedAndHandedToTheHost()
+        {
+            using (CloudStandIn cloud = new CloudStandIn("{\"syncInterval\":0.05,\"ipFilteringEnabled\":true}"))
+            using (PluginRun run = new PluginRun(PluginRun.OrgInfo, "Disable4", "Disable6"))
+            {
+                const string Profile = "profile: vpnHostname=vpn.example.test profileHostname=profile.example.test; new=";
+                Assert.Equal(ErcError.Success, run.Api.Start());
+                Assert.True(run.WaitForOutput(Profile + "True"), run.Output);
+                Assert.True(run.WaitForOutput(Profile + "False"), run.Output);
+                Assert.Single(cloud.Log.Split('\n').Where(l => l.Contains("roamingprofiles")));
+
+                RoamingDeviceProfileResponseData stored = JSONHandler.Deserialize<RoamingDeviceProfileResponseData>(run.DataFile("RoamingProfile.json"));
+                Assert.True(Validate.RoamingProfileSecret(stored.Secret));
+                using (SimpleAES aes = new SimpleAES())
+                {
+                    Assert.Matches("^[0-9a-f]{32}$", aes.DecryptString(stored.Secret));
+                }
+                Assert.NotEqual(0UL, stored.CreationTime);
+            }
+        }
+    }
+}
