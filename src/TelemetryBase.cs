@@ -48,31 +48,12 @@ namespace Core
     /// </summary>
     public abstract class StateTelemetry : Telemetry
     {
+        /// <summary>
+        /// ErcState has DnsRunState's numbers; a run state it lacks counts as Reserved.
+        /// </summary>
         protected static ErcState RunStateToErcState(DnsRunState runState)
         {
-            switch (runState)
-            {
-                case DnsRunState.Reserved:
-                    return ErcState.Reserved;
-                case DnsRunState.FailOpen:
-                    return ErcState.FailOpen;
-                case DnsRunState.Protected:
-                    return ErcState.Protected;
-                case DnsRunState.Encrypted:
-                    return ErcState.Encrypted;
-                case DnsRunState.BehindVA:
-                    return ErcState.BehindVA;
-                case DnsRunState.BehindNetwork:
-                    return ErcState.BehindNetwork;
-                case DnsRunState.TrustedCustomerNetwork:
-                    return ErcState.TrustedCustomerNetwork;
-                case DnsRunState.CalranexTrustedNetwork:
-                    return ErcState.CalranexTrustedNetwork;
-                case DnsRunState.DisabledDueToACVpn:
-                    return ErcState.DisabledDueToACVpn;
-                default:
-                    return ErcState.Reserved;
-            }
+            return Enum.IsDefined(typeof(ErcState), (int)runState) ? (ErcState)(int)runState : ErcState.Reserved;
         }
     }
 

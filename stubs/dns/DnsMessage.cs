@@ -2,7 +2,8 @@
 // proxy) and stubs/resolver (the stand-in for the service's resolvers); each csproj compiles this
 // file into its own program. It reads and edits DNS messages in the RFC 1035 wire format: the
 // header, the first question, and the EDNS0 OPT record (RFC 6891) of the additional section, plus
-// TCP framing (a 2-byte length before each message) and endpoint text.
+// TCP framing (a 2-byte length before each message) and endpoint text. DnsServer is the serving
+// loop both share: UDP and TCP on one endpoint, each program giving only its answers.
 //
 // The identity option that the proxy stand-in adds and the resolver stand-in reads:
 //   EDNS0 option code 65001 (from the local/experimental range 65001-65534),
@@ -13,6 +14,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 
 namespace DnsStandIn
 {
@@ -422,6 +424,142 @@ namespace DnsStandIn
             }
             endPoint = new IPEndPoint(address, port);
             return true;
+        }
+    }
+
+    /// <summary>
+    /// A DNS server on one endpoint, UDP and TCP. Listen binds both sockets; Start serves them on
+    /// background threads, asking the handler for each query's reply: (query, client, tcp) to the
+    /// reply, or null for none (over TCP, null closes the connection). Each UDP reply goes back
+    /// to the sender; each TCP client gets its own thread, and each reply is framed and written in
+    /// one write.
+    /// </summary>
+    internal sealed class DnsServer
+    {
+        private readonly Socket _udp;
+        private readonly TcpListener _tcp;
+
+        private DnsServer(IPEndPoint endPoint, Socket udp, TcpListener tcp)
+        {
+            LocalEndPoint = endPoint;
+            _udp = udp;
+            _tcp = tcp;
+        }
+
+        public IPEndPoint LocalEndPoint { get; private set; }
+
+        /// <summary>Binds UDP and TCP on the endpoint; throws SocketException when it is taken.</summary>
+        public static DnsServer Listen(IPEndPoint endPoint)
+        {
+            var udp = new Socket(endPoint.AddressFamily, SocketType.Dgram, ProtocolType.Udp);
+            // The runtime sets SO_REUSEADDR on new sockets, which would let this UDP socket share
+            // a port that is in use instead of failing.
+            udp.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, false);
+            udp.Bind(endPoint);
+            var tcp = new TcpListener(endPoint);
+            tcp.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+            tcp.Start();
+            return new DnsServer(endPoint, udp, tcp);
+        }
+
+        /// <summary>
+        /// Starts serving. With udpOnThreadPool each UDP query is answered on a thread-pool thread
+        /// (for a handler that waits on other servers), otherwise on the receiving thread, one
+        /// after the other. log gets one line per socket error.
+        /// </summary>
+        public void Start(Func<byte[], IPEndPoint, bool, byte[]> handler, bool udpOnThreadPool, Action<string> log)
+        {
+            new Thread(() => ServeUdp(handler, udpOnThreadPool, log)) { IsBackground = true }.Start();
+            new Thread(() => ServeTcp(handler, log)) { IsBackground = true }.Start();
+        }
+
+        private void ServeUdp(Func<byte[], IPEndPoint, bool, byte[]> handler, bool udpOnThreadPool, Action<string> log)
+        {
+            var buffer = new byte[65535];
+            while (true)
+            {
+                EndPoint remote = new IPEndPoint(LocalEndPoint.AddressFamily == AddressFamily.InterNetwork ? IPAddress.Any : IPAddress.IPv6Any, 0);
+                try
+                {
+                    int length = _udp.ReceiveFrom(buffer, ref remote);
+                    var query = new byte[length];
+                    Buffer.BlockCopy(buffer, 0, query, 0, length);
+                    var client = (IPEndPoint)remote;
+                    if (udpOnThreadPool)
+                    {
+                        ThreadPool.QueueUserWorkItem(_ => ReplyUdp(handler, query, client, log));
+                    }
+                    else
+                    {
+                        ReplyUdp(handler, query, client, log);
+                    }
+                }
+                catch (SocketException e)
+                {
+                    log("udp receive on " + DnsMessage.FormatEndPoint(LocalEndPoint) + ": " + e.Message);
+                }
+            }
+        }
+
+        private void ReplyUdp(Func<byte[], IPEndPoint, bool, byte[]> handler, byte[] query, IPEndPoint client, Action<string> log)
+        {
+            byte[] reply = handler(query, client, false);
+            if (reply != null)
+            {
+                try
+                {
+                    _udp.SendTo(reply, client);
+                }
+                catch (SocketException e)
+                {
+                    log("udp reply on " + DnsMessage.FormatEndPoint(LocalEndPoint) + " to " + DnsMessage.FormatEndPoint(client) + ": " + e.Message);
+                }
+            }
+        }
+
+        private void ServeTcp(Func<byte[], IPEndPoint, bool, byte[]> handler, Action<string> log)
+        {
+            while (true)
+            {
+                TcpClient client;
+                try
+                {
+                    client = _tcp.AcceptTcpClient();
+                }
+                catch (SocketException e)
+                {
+                    log("tcp accept on " + DnsMessage.FormatEndPoint(LocalEndPoint) + ": " + e.Message);
+                    continue;
+                }
+                new Thread(() => ServeTcpClient(handler, client)) { IsBackground = true }.Start();
+            }
+        }
+
+        private static void ServeTcpClient(Func<byte[], IPEndPoint, bool, byte[]> handler, TcpClient client)
+        {
+            using (client)
+            {
+                try
+                {
+                    client.ReceiveTimeout = 10000;
+                    var remote = (IPEndPoint)client.Client.RemoteEndPoint;
+                    NetworkStream stream = client.GetStream();
+                    byte[] query;
+                    while ((query = DnsMessage.ReadFramed(stream)) != null)
+                    {
+                        byte[] reply = handler(query, remote, true);
+                        if (reply == null)
+                        {
+                            break;
+                        }
+                        DnsMessage.WriteFramed(stream, reply);
+                    }
+                }
+                catch (Exception e) when (e is IOException || e is SocketException)
+                {
+                    // The client went away or stayed silent too long.
+                }
+            }
         }
     }
 }

@@ -102,18 +102,12 @@ namespace DnsStandIn
             }
 
             var endPoint = new IPEndPoint(listen, 53);
-            Socket udp;
-            TcpListener tcp;
+            DnsServer server;
             try
             {
-                udp = new Socket(listen.AddressFamily, SocketType.Dgram, ProtocolType.Udp);
-                // The runtime sets SO_REUSEADDR on new sockets, which would let this socket share port
-                // 53 with another process instead of failing (and being restarted by the plug-in).
-                udp.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, false);
-                udp.Bind(endPoint);
-                tcp = new TcpListener(endPoint);
-                tcp.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-                tcp.Start();
+                // Fails when port 53 is taken (SO_REUSEADDR is off for UDP), so that the plug-in
+                // restarts this proxy instead of it sharing the port with another process.
+                server = DnsServer.Listen(endPoint);
             }
             catch (SocketException e)
             {
@@ -128,8 +122,9 @@ namespace DnsStandIn
                 + _localServers.Count + " nameservers from " + _resolvConfs.Count + " resolv.conf files");
 
             new Thread(WatchParent) { IsBackground = true }.Start();
-            new Thread(() => ServeTcp(tcp)) { IsBackground = true }.Start();
-            ServeUdp(udp, listen);
+            // Forward waits on other servers, so each UDP query gets a thread-pool thread.
+            server.Start(Forward, true, message => Log("WARN", message));
+            Thread.Sleep(Timeout.Infinite);
             return 0;
         }
 
@@ -244,84 +239,6 @@ namespace DnsStandIn
                 }
             }
             return reason != null && _localServers.Count > 0 ? _localServers : null;
-        }
-
-        private static void ServeUdp(Socket socket, IPAddress listen)
-        {
-            var buffer = new byte[65535];
-            while (true)
-            {
-                EndPoint remote = new IPEndPoint(listen.AddressFamily == AddressFamily.InterNetwork ? IPAddress.Any : IPAddress.IPv6Any, 0);
-                try
-                {
-                    int length = socket.ReceiveFrom(buffer, ref remote);
-                    var query = new byte[length];
-                    Buffer.BlockCopy(buffer, 0, query, 0, length);
-                    var client = (IPEndPoint)remote;
-                    ThreadPool.QueueUserWorkItem(_ =>
-                    {
-                        byte[] reply = Forward(query, client, false);
-                        if (reply != null)
-                        {
-                            try
-                            {
-                                socket.SendTo(reply, client);
-                            }
-                            catch (SocketException e)
-                            {
-                                Log("WARN", "cannot reply to " + DnsMessage.FormatEndPoint(client) + ": " + e.Message);
-                            }
-                        }
-                    });
-                }
-                catch (SocketException e)
-                {
-                    Log("WARN", "udp receive: " + e.Message);
-                }
-            }
-        }
-
-        private static void ServeTcp(TcpListener listener)
-        {
-            while (true)
-            {
-                TcpClient client;
-                try
-                {
-                    client = listener.AcceptTcpClient();
-                }
-                catch (SocketException e)
-                {
-                    Log("WARN", "tcp accept: " + e.Message);
-                    continue;
-                }
-                new Thread(() =>
-                {
-                    using (client)
-                    {
-                        try
-                        {
-                            client.ReceiveTimeout = 10000;
-                            var remote = (IPEndPoint)client.Client.RemoteEndPoint;
-                            NetworkStream stream = client.GetStream();
-                            byte[] query;
-                            while ((query = DnsMessage.ReadFramed(stream)) != null)
-                            {
-                                byte[] reply = Forward(query, remote, true);
-                                if (reply == null)
-                                {
-                                    break;
-                                }
-                                DnsMessage.WriteFramed(stream, reply);
-                            }
-                        }
-                        catch (Exception e) when (e is IOException || e is SocketException)
-                        {
-                            // The client went away or stayed silent too long.
-                        }
-                    }
-                }) { IsBackground = true }.Start();
-            }
         }
 
         /// <summary>The reply to relay to the client, or null to drop the query.</summary>

@@ -118,21 +118,13 @@ namespace DnsStandIn
                 return 2;
             }
 
-            var threads = new List<Thread>();
+            var servers = new List<DnsServer>();
             try
             {
                 foreach (IPEndPoint endPoint in endPoints)
                 {
-                    var udp = new Socket(endPoint.AddressFamily, SocketType.Dgram, ProtocolType.Udp);
-                    // The runtime sets SO_REUSEADDR on new sockets, which would let a second UDP
-                    // socket share a port that is in use instead of failing.
-                    udp.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, false);
-                    udp.Bind(endPoint);
-                    var tcp = new TcpListener(endPoint);
-                    tcp.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-                    tcp.Start();
-                    threads.Add(new Thread(() => ServeUdp(udp, endPoint)) { IsBackground = true });
-                    threads.Add(new Thread(() => ServeTcp(tcp, endPoint)) { IsBackground = true });
+                    // Fails when the port is in use (SO_REUSEADDR is off for UDP).
+                    servers.Add(DnsServer.Listen(endPoint));
                     Log("listening on " + DnsMessage.FormatEndPoint(endPoint) + " (udp, tcp)");
                 }
             }
@@ -142,7 +134,11 @@ namespace DnsStandIn
                 return 1;
             }
 
-            threads.ForEach(t => t.Start());
+            foreach (DnsServer server in servers)
+            {
+                // Answers are computed at once, so each UDP query is answered on the receiving thread.
+                server.Start((query, source, tcp) => Answer(query, query.Length, source, server.LocalEndPoint, !tcp), false, Log);
+            }
             Thread.Sleep(Timeout.Infinite);
             return 0;
         }
@@ -191,76 +187,6 @@ namespace DnsStandIn
                     _zone[name] = new List<IPAddress>();
                 }
                 _zone[name].Add(address);
-            }
-        }
-
-        private static void ServeUdp(Socket socket, IPEndPoint local)
-        {
-            var buffer = new byte[65535];
-            while (true)
-            {
-                EndPoint remote = new IPEndPoint(local.AddressFamily == AddressFamily.InterNetwork ? IPAddress.Any : IPAddress.IPv6Any, 0);
-                try
-                {
-                    int length = socket.ReceiveFrom(buffer, ref remote);
-                    byte[] reply = Answer(buffer, length, (IPEndPoint)remote, local, true);
-                    if (reply != null)
-                    {
-                        socket.SendTo(reply, remote);
-                    }
-                }
-                catch (SocketException e)
-                {
-                    Log("udp error on " + DnsMessage.FormatEndPoint(local) + ": " + e.Message);
-                }
-            }
-        }
-
-        private static void ServeTcp(TcpListener listener, IPEndPoint local)
-        {
-            while (true)
-            {
-                TcpClient client;
-                try
-                {
-                    client = listener.AcceptTcpClient();
-                }
-                catch (SocketException e)
-                {
-                    Log("tcp error on " + DnsMessage.FormatEndPoint(local) + ": " + e.Message);
-                    continue;
-                }
-                new Thread(() => ServeTcpClient(client, local)) { IsBackground = true }.Start();
-            }
-        }
-
-        private static void ServeTcpClient(TcpClient client, IPEndPoint local)
-        {
-            using (client)
-            {
-                try
-                {
-                    client.ReceiveTimeout = 10000;
-                    var remote = (IPEndPoint)client.Client.RemoteEndPoint;
-                    NetworkStream stream = client.GetStream();
-                    byte[] query;
-                    while ((query = DnsMessage.ReadFramed(stream)) != null)
-                    {
-                        byte[] reply = Answer(query, query.Length, remote, local, false);
-                        if (reply == null)
-                        {
-                            break;
-                        }
-                        DnsMessage.WriteFramed(stream, reply);
-                    }
-                }
-                catch (IOException)
-                {
-                    // The client went away or stayed silent too long.
-                }
-                catch (SocketException)
-                {
-                }
             }
         }
 
