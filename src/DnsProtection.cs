@@ -261,7 +261,7 @@ namespace Core
                         {
                             // A custom IPv6 resolver is kept only when it falls inside one of the
                             // four allowed /48 prefixes. For example, 2620:119:35::1 matches
-                            // 2620:119:35::/48.
+                            // 2620:119:35::/48. This machine's loopback is kept too.
                             if (NicUtils.IPAddressMatchesCidr(customIPAddress, c_ipv6_east1, c_ipv6_east_netmask)
                                 || NicUtils.IPAddressMatchesCidr(customIPAddress, c_ipv6_east2, c_ipv6_east_netmask)
                                 || NicUtils.IPAddressMatchesCidr(customIPAddress, c_ipv6_west1, c_ipv6_west_netmask)

@@ -61,10 +61,7 @@ namespace Core
 
 		private readonly object _lock = new Object();
 
-		/// <summary>
-		/// "hh" is a 12-hour clock with no AM/PM marker, so 01:00 and 13:00 print the same.
-		/// </summary>
-		private readonly string _timeFormat = @"yyyy-MM-dd hh:mm:ss.fff";
+		private readonly string _timeFormat = @"yyyy-MM-dd HH:mm:ss.fff";
 
 		/// <summary>
 		/// {3,3} right-aligns the managed thread id in three characters, e.g. "&lt;  7&gt;".

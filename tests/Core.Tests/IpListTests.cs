@@ -11,8 +11,9 @@ using Xunit;
 namespace Core.Tests
 {
     /// <summary>
-    /// Rules of IP protection's lists (protocol.md R7, R8) and of the local block events sent with
-    /// the sync (R4). The downloaders are internal, so they are reached by reflection.
+    /// Rules of IP protection's lists (the v3 tunnel list bundle and the v1 black, grey and curated
+    /// lists it falls back to) and of the local block events sent with the sync. The downloaders
+    /// are internal, so they are reached by reflection.
     /// </summary>
     public class IpListsTests : IDisposable
     {
