@@ -134,7 +134,7 @@ namespace Core
                 {
                     Address = line,
                     TimeStamp = timestamp,
-                    TimestampUTC = timestamp.ToUniversalTime().ToString(IPLEBlockEventDataDateFormat),
+                    TimestampUTC = timestamp.ToUniversalTime().ToString(IPLEBlockEventDataDateFormat, CultureInfo.InvariantCulture),
                     Count = 1
                 });
             }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -28,6 +29,7 @@ namespace Core.Tests
 
         public void Dispose()
         {
+            CultureInfo.DefaultThreadCurrentCulture = null;
             try
             {
                 Directory.Delete(_dir, true);
@@ -129,6 +131,9 @@ namespace Core.Tests
             cache.RecordBlock("10.0.0.9/32");
             Assert.Null(cache.GetEvents());
 
+            // The UTC times sent to the server keep their form under a culture whose time
+            // separator is not ':'.
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("fi-FI");
             cache.EnableLocalBlocking(true);
             Assert.Empty(cache.GetEvents());
             for (int i = 0; i < 4; i++)
