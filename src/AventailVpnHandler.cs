@@ -68,9 +68,10 @@ namespace Core
 
         public void Stop()
         {
-            // IsStopped is set first and the ignore list is cleared, but the adapter handler added
-            // in Start is not removed here.
+            // IsStopped is set first, the adapter handler added in Start is removed and the ignore
+            // list is cleared.
             IsStopped = true;
+            _nicwatcher.AdapterChangeEvent -= new AdapterChangeEventCallback(AdapterChangeEvent_Callback);
             _nicwatcher.SetIgnoreList(null);
             _nicManager.BeforeRedirectionChangeEvent -= new BeforeRedirectionChangeCallback(BeforeRedirectionChange_Callback);
             _nicManager.RedirectionChangeAppliedEvent -= new RedirectionChangeAppliedCallback(RedirectionChangeApplied_Callback);

@@ -407,7 +407,9 @@ namespace Core
                 }
                 // Adapter events are subscribed only after both machines have started, so a change
                 // is not delivered to a machine that has not begun. If a step above throws, there
-                // is no subscription and IsStopped stays true.
+                // is no subscription and IsStopped stays true. A subscription left by an earlier
+                // Start is removed first, so the handler is subscribed once.
+                _nicWatcher.AdapterChangeEvent -= new AdapterChangeEventCallback(AdapterChangeOccurred);
                 _nicWatcher.AdapterChangeEvent += new AdapterChangeEventCallback(AdapterChangeOccurred);
                 IsStopped = false;
             }

@@ -256,6 +256,7 @@ namespace Core
             if (0 != rv)
             {
                 _logger.LogError("failed to initialize");
+                throw new InvalidOperationException(string.Format("IpBlocking.Initialize returned {0}", rv));
             }
 
             _context = out_context;
@@ -267,8 +268,8 @@ namespace Core
             _workThread = new WorkThread(logger, "IP Protection Work Thread");
             _workThread.Start();
 
-            // Start subscribes this handler again, so a started instance receives each policy
-            // event through two subscriptions.
+            // Start subscribes this handler again after removing this subscription, so a started
+            // instance receives each policy event once.
             _assetSync.NewPolicyOrProfileEvent += SetPolicyAndProfile;
 
             
@@ -327,6 +328,7 @@ namespace Core
             _workThread.ScheduleTask(() => ScheduledApplyPolicy(null, null, false), "apply policy");
 
             _probeDiscoveryResultsProvider.DnsProtectionResultsEvent += DnsProtectionResultsOccurred;
+            _assetSync.NewPolicyOrProfileEvent -= SetPolicyAndProfile;
             _assetSync.NewPolicyOrProfileEvent += SetPolicyAndProfile;
         }
 
@@ -488,6 +490,8 @@ namespace Core
 
             _tunnelProbe.Stop();
 
+            _nicWatcher.AdapterChangeEvent -= AdapterChange_Callback;
+
             if( _anyConnectCallback != null )
             {
                 _logger.LogDebug("notifying AnyConnect of IP Protection halt");
@@ -648,6 +652,8 @@ namespace Core
                     catch (Exception exc)
                     {
                         _logger.LogError("Failed to read from {0}: {1}", _injectedRoutesFilePath, exc);
+                        // The file is left as it is, so a failed read does not wipe its routes.
+                        return "\n";
                     }
                     // Blank lines in the file would otherwise become an empty route entry.
                     injectedRoutes.Remove(string.Empty);
@@ -1648,7 +1654,7 @@ namespace Core
                     }
                 }
 
-                // This handler is removed again on disable and in Dispose, so adding it only on
+                // This handler is removed again on disable and at shutdown, so adding it only on
                 // the disabled-to-enabled transition keeps it from being subscribed twice.
                 _nicWatcher.AdapterChangeEvent += AdapterChange_Callback;
             }
@@ -2175,6 +2181,7 @@ namespace Core
 
         private bool BackgroundApplyMTU(uint mtu)
         {
+            Process controller = null;
             try
             {
                 // A non-zero MTU flag overrides the requested value. The result is then clamped to
@@ -2220,7 +2227,7 @@ namespace Core
 
                 _setMTUBuffer.Clear();
 
-                Process controller = new Process()
+                controller = new Process()
                 {
                     EnableRaisingEvents = true,
 
@@ -2264,6 +2271,13 @@ namespace Core
             catch (Exception exc)
             {
                 _logger.LogError("exception when setting {0} mtu: {1}", PhoneBookEntry, exc);
+            }
+            finally
+            {
+                if (null != controller)
+                {
+                    controller.Dispose();
+                }
             }
 
             return false;
