@@ -114,7 +114,7 @@ namespace Core
             _probeBeacon.SetTelemetryLogger(_telemetry);
             _ipLocalBlockCache = new IpLocalBlockCache(_logging, _workingDirectory, "iplocalblockevents.log", 1048076u, 2u, 10u);
             // Default when neither file can be read. If the first file fails to read or parse, the
-            // catch keeps this default and the second file is never consulted.
+            // catch keeps this default and the second file is still consulted.
             TelemetryConfig modernTelemetryConfig = new TelemetryConfig(false, false);
             try
             {
@@ -123,6 +123,13 @@ namespace Core
                 // The value from the last sync is used first. If telemetry-config.json gives a
                 // non-null config, that config wins.
                 modernTelemetryConfig = srd.TelemetryConfig;
+            }
+            catch (Exception)
+            {
+                // Using defaults
+            }
+            try
+            {
                 // update from the specific file, which overrides the earlier value.
                 TelemetryConfig updatedConfig = TelemetryConfig.ReadTelemetryConfig(Path.Combine(_workingDirectory, "telemetry-config.json"));
 
@@ -510,6 +517,12 @@ namespace Core
             _telemetry.Log(new TelemetryEnabledTelemetry(DnsRunState.Reserved).ToString());
             _telemetry.Log(new ServiceUpTelemetry().ToString());
 
+            // The watcher of an earlier Start was only stopped; it is released before its
+            // replacement, the one instance NicWatcher allows.
+            if (_nicWatcher != null)
+            {
+                _nicWatcher.Dispose();
+            }
             _nicWatcher = new NicWatcher(_logging, _networkAbstraction, false);
             _nicWatcher.SetTelemetryLogger(_telemetry);
             // The NIC manager built next reads the interface lists that NicWatcher fills, so
@@ -625,7 +638,11 @@ namespace Core
             // start DNS protection
             _dnsProtection.Start();
 
-            // create IP protection
+            // create IP protection; the one of an earlier Start was only stopped
+            if (_ipProtection != null)
+            {
+                _ipProtection.Dispose();
+            }
             _ipProtection = IpProtection.Create(_logging, _telemetry, _nicWatcher, _transport, _assetSync, _dnsProtection, _ipLocalBlockCache, _workingDirectory, orgData, configData, _callback);
             if (_ipProtection != null)
             {

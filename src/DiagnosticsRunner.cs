@@ -100,11 +100,12 @@ namespace Core
                 var safeDomain = domain.Trim().Replace("\"", string.Empty).Replace("\\", string.Empty);
                 args += string.Format(" --domain=\"{0}\"", safeDomain);
             }
-            // Standard output is redirected but never read. If the tool writes more than the pipe
-            // buffer holds, it can block until the timeout kills it.
+            // Standard output is redirected and read away unused, so the tool never blocks on a full
+            // pipe.
             var info = new System.Diagnostics.ProcessStartInfo(toolPath, args) { UseShellExecute = false, RedirectStandardOutput = true };
             p.StartInfo = info;
             p.Start();
+            p.BeginOutputReadLine();
             _logger.LogInfo("executing diagnostics: {0} {1}", toolPath, args);
 
             var success = p.WaitForExit(10 * 60 * 1000); // 10 minutes => 600000 milliseconds

@@ -267,7 +267,11 @@ namespace Core
                 }
 
                 // E.g. major 4, installation 0, sp 1 gives "4.0 sp1"; sp 0 gives "4.0". If nothing
-                // matched, the result is "0.0" and the method still returns true.
+                // matched, the result is false with an empty version.
+                if (majorNumber == 0)
+                {
+                    return false;
+                }
                 if (spNumber != 0)
                 {
                     version = string.Format("{0}.{1} sp{2}", majorNumber, installationNumber, spNumber);
@@ -302,11 +306,11 @@ namespace Core
             frameworkVersion = null; // no Framework version by default
 
             runtimeVersion = Environment.Version.ToString();
-            // A 2.x CLR is reported as "3.5 sp1", yet the method still returns false because no
-            // branch returns true for it.
+            // A 2.x CLR is reported as "3.5 sp1".
             if (runtimeVersion.StartsWith("2."))
             {
                 frameworkVersion = "3.5 sp1";
+                return true;
             }
             else if (runtimeVersion == "4.0.30319.42000")
             {
@@ -314,7 +318,10 @@ namespace Core
             }
             else if (runtimeVersion.StartsWith("4.0.30319."))
             {
-                return GetInstalledDotNetFrameworkVersionBetween4And45(out frameworkVersion);
+                // 4.5 to 4.5.2 also run a 4.0.30319 CLR below build 42000, so the 4.5+ release
+                // check comes first and the 4.0 lookup only when it finds nothing.
+                return GetInstalledDotNetFrameworkVersionFor45AndUp(out frameworkVersion)
+                    || GetInstalledDotNetFrameworkVersionBetween4And45(out frameworkVersion);
             }
 
             return false;

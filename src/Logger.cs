@@ -369,7 +369,7 @@ namespace Core
 		private FileStream _stream;
 
 		// log config
-		private readonly uint _rotateAfterMillis;
+		private readonly ulong _rotateAfterMillis;
 
 		// maximum log file size. rotation will start when this size is reached,
 		// or when the time limit is hit (if it's set).
@@ -468,8 +468,7 @@ namespace Core
 			// Zero maxRotatedFiles gives -1, which turns off size and time rotation in
 			// DrainAndMaybeRotate.
 			_maxRotatedFileNumber = (int)(maxRotatedFiles - 1);
-			// Overflows uint for rotateAfterSec above about 4294967 seconds.
-			_rotateAfterMillis = (rotateAfterSec * 1000);
+			_rotateAfterMillis = ((ulong)rotateAfterSec * 1000);
 			_workingDirectory = directory;
 			_baseFileName = filename;
 			_logLines = new Queue<byte[]>(QueueCapacity);
@@ -674,7 +673,7 @@ namespace Core
 
 						// rotate log files
 
-						for (int i = _maxRotatedFileNumber; i > 0; i--)
+						for (int i = _maxRotatedFileNumber - 1; i > 0; i--)
 						{
 							// for each rotated file, move it up by one until the rotation limit is reached
 							try
@@ -958,7 +957,17 @@ namespace Core
 							catch (Exception) { }
 						}
 
-						_stream.Flush();
+						try
+						{
+							_stream.Flush();
+						}
+						catch (Exception)
+						{
+							// as for a failed write: drop the stream, the next drain reopens the file
+							try { _stream.Close(); } catch (Exception) { }
+							_stream = null;
+							return;
+						}
 
 						// now check rotation conditions
 

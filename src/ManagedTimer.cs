@@ -28,6 +28,17 @@ namespace Core
             }
         }
 
+        // A disposed timer leaves both lists, so they hold only live timers.
+        protected override void Dispose(bool disposing)
+        {
+            lock (s_lock)
+            {
+                s_managedTimers.Remove(this);
+                s_toEnable.Remove(this);
+            }
+            base.Dispose(disposing);
+        }
+
         public static void PauseTimers()
         {
             lock(s_lock)

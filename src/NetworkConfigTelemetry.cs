@@ -535,7 +535,7 @@ namespace Core
             StringBuilder fullDiff = new StringBuilder();
 
             // First detect any added or removed nics
-            if (oldNicRecordDict.Count != newNicRecordDict.Count)
+            if (!new HashSet<string>(oldNicRecordDict.Keys).SetEquals(newNicRecordDict.Keys))
             {
                 List<string> addedIds = new List<string>();
                 foreach (string newNicId in newNicIds)

@@ -44,6 +44,7 @@ namespace Core
 
             string o = p.StandardOutput.ReadToEnd();
             p.WaitForExit();
+            p.Dispose();
 
             string[] lines = o.Split('\n');
             foreach (string line in lines)

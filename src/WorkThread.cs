@@ -40,12 +40,12 @@ namespace Core
         /// </summary>
         public void Join()
         {
-            lock (_lock)
+            // The thread is joined outside _lock, which IsAlive and Start need meanwhile.
+            Thread thread;
+            lock (_lock) thread = _thread;
+            if (thread != null)
             {
-                if (_thread != null)
-                {
-                    _thread.Join();
-                }
+                thread.Join();
             }
         }
 
@@ -63,6 +63,8 @@ namespace Core
                 throw new InvalidOperationException("This thread has already been started.");
             }
 
+            // The old thread must leave its loop before _stop is cleared, or it would keep running.
+            Join();
             // This discards items left from an earlier run, so a restart begins with an empty
             // queue.
             _taskQueue.Clear();
@@ -159,7 +161,13 @@ namespace Core
                         _logger.LogTrace("{0}: scheduling and waiting for task '{1}' to complete; id: '{2}', created ts: '{3}",
                             _name, taskName, workItem.guid, workItem.timestamp);
                     }
-                    _taskQueue.BlockingEnqueue(workItem);
+                    // _stop is checked again under _lock, which the final drain in ThreadProc also
+                    // takes, so the item is either drained and pulsed there or not queued at all.
+                    lock (_lock)
+                    {
+                        if (_stop) { return; }
+                        _taskQueue.BlockingEnqueue(workItem);
+                    }
                     Monitor.Wait(objectLock);
                 }
             }
@@ -181,7 +189,22 @@ namespace Core
                 {
                     var backgroundThread = new Thread(() =>
                         {
-                            T result = taskWithReturn();
+                            T result = default(T);
+                            bool completed = false;
+                            try
+                            {
+                                result = taskWithReturn();
+                                completed = true;
+                            }
+                            catch (Exception ex)
+                            {
+                                // Logged and swallowed as on the work thread; the completion
+                                // callback then does not run.
+                                if (_logger != null)
+                                {
+                                    _logger.LogError("{0}: Exception while executing background task '{1}': '{2}'", _name, taskName, ex);
+                                }
+                            }
 
                             Thread currentThread = Thread.CurrentThread;
                             // Removal and taskCompleteCallback run on the work thread, not on the
@@ -192,7 +215,7 @@ namespace Core
                                     {
                                         _backgroundThreads.Remove(currentThread);
                                     }
-                                    if (taskCompleteCallback != null)
+                                    if (completed && taskCompleteCallback != null)
                                     {
                                         taskCompleteCallback.Invoke(result);
                                     }
@@ -216,7 +239,17 @@ namespace Core
             {
                 var backgroundThread = new Thread(() =>
                 {
-                    task();
+                    try
+                    {
+                        task();
+                    }
+                    catch (Exception ex)
+                    {
+                        if (_logger != null)
+                        {
+                            _logger.LogError("{0}: Exception while executing background task '{1}': '{2}'", _name, taskName, ex);
+                        }
+                    }
 
                     Thread currentThread = Thread.CurrentThread;
                     ScheduleTask(() =>
@@ -279,6 +312,7 @@ namespace Core
                 {
                     _delayedTasks.Remove(delayTimer);
                 }
+                delayTimer.Dispose();
             }
         }
 
@@ -364,7 +398,9 @@ namespace Core
             }
             // Items still queued at shutdown never run, but their waiters are pulsed so their
             // ScheduleTask calls return.
-            foreach (var task in _taskQueue.NonBlockingDequeueAll())
+            IEnumerable<WorkItem> remaining;
+            lock (_lock) remaining = _taskQueue.NonBlockingDequeueAll();
+            foreach (var task in remaining)
             {
                 if (task.objectLock != null)
                 {

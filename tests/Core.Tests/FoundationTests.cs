@@ -90,5 +90,12 @@ namespace Core.Tests
             Assert.Contains("shown line 1", text);
             Assert.DoesNotContain("hidden line", text);
         }
+
+        [Fact]
+        public void NicDiffNamesANicReplacedByAnother()
+        {
+            Assert.Equal("added eth1, removed eth0", NetworkConfigTelemetry.GenerateVerboseDiff(
+                "{eth1,e,[192.0.2.3],[192.0.2.1],[192.0.2.53]}", "{eth0,e,[192.0.2.2],[192.0.2.1],[192.0.2.53]}"));
+        }
     }
 }
