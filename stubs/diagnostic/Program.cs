@@ -7,7 +7,7 @@
 //   - every network interface with its addresses, gateways and DNS servers, and /etc/resolv.conf;
 //   - the --domain name resolved through the system resolver, with the result or the error.
 // That one lookup is the only thing it sends anywhere. It writes nothing to standard output,
-// which DiagnosticsRunner redirects but never reads; errors go to standard error.
+// which DiagnosticsRunner redirects and reads away; errors go to standard error.
 //
 // Usage: mono <tool>.exe -s --output="<file>" [--domain="<name>"] (the file name is the
 // AssemblyName in Diagnostic.csproj, the one DiagnosticsRunner.cs looks for).
