@@ -143,7 +143,7 @@ namespace Core
          {
             try
             {
-               if (maximumType >= (int)s_tlsLevels[index].value)
+               if (maximumType >= (int)s_tlsLevels[index].value && s_tlsLevels[index].value != SecurityProtocolType.Ssl3)
                {
                   ServicePointManager.SecurityProtocol = s_tlsLevels[index].value;
                   temporaryProtocol |= s_tlsLevels[index].value;
@@ -262,6 +262,7 @@ namespace Core
             {
                if (ex.Response != null)
                {
+                  ex.Response.Close();
                   return true;
                }
 
@@ -377,7 +378,7 @@ namespace Core
                         redirectCount = 0;
                      }
                   }
-                  else if (webResponse.StatusCode == HttpStatusCode.OK || webResponse.StatusCode == HttpStatusCode.Created)
+                  else if (webResponse.StatusCode >= HttpStatusCode.OK && webResponse.StatusCode < HttpStatusCode.MultipleChoices)
                   {
                      using (Stream str = webResponse.GetResponseStream())
                      {
@@ -398,6 +399,7 @@ namespace Core
                // only warn if retrying on the same connection
                if (retry < MaxRetries)
                {
+                  ex.Response?.Close();
                   continue;
                }
 
@@ -500,6 +502,7 @@ namespace Core
             }
             catch (WebException webException)
             {
+               webException.Response?.Close();
                if (retry >= MaxRetries)
                {
                   headers["Exception"] = webException.ToString();
@@ -600,6 +603,7 @@ namespace Core
                // only warn if retrying on the same connection
                if (retry < MaxRetries)
                {
+                  webException.Response?.Close();
                   continue;
                }
                var response = webException.Response;
@@ -679,7 +683,7 @@ namespace Core
             try
             {
                var request = (HttpWebRequest)WebRequest.Create(sServer);
-               request.Headers.Add("ETag", etag);
+               request.Headers.Add("If-None-Match", etag);
                request.Headers.Add("Accept-Encoding", GzipEncoding);
 
                if (!string.IsNullOrEmpty(ifModifiedSince))
@@ -740,12 +744,14 @@ namespace Core
                      {
                         headers[(string)header] = ((HttpWebResponse)webException.Response).Headers[(string)header];
                      }
+                     webException.Response.Close();
                      return true;
                   }
 
                }
                if (retry < MaxRetries)
                {
+                  webException.Response?.Close();
                   continue;
                }
                if (webException.Response != null)
