@@ -83,6 +83,7 @@ namespace Core
             {
                 matchedHash = true;
                 _logger.LogTrace("{0}: skip processing same ipblock data ({1})", _label, _hash);
+                black = BlackList; grey = GreyList; curated = CuratedList;
                 return true;
             }
 

@@ -190,6 +190,7 @@ namespace Core {
 			var firstHost = reader.ReadLine();
 			if (firstHost == null)
 				return set;
+			set.Add(firstHost);
 
 			string line;
 			while ((line = reader.ReadLine()) != null) {

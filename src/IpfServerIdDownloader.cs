@@ -65,10 +65,11 @@ namespace Core
             Dictionary<string, string> dummy;
             if (this._transport.SendWebGET(url, false, out dummy, out string body))
             {
-                serverid = body.Trim();
+                string trimmed = body.Trim();
                 // A whitespace-only body counts as failure and leaves ServerId unchanged.
-                if (!string.IsNullOrEmpty(serverid))
+                if (!string.IsNullOrEmpty(trimmed))
                 {
+                    serverid = trimmed;
                     changed = (serverid != ServerId);
                     ServerId = serverid;
                     fOk = true;

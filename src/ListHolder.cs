@@ -15,7 +15,7 @@ namespace Core {
 
 		public List<KeyValuePair<string, int>> GetList() {
 			lock (this) {
-				return _list;
+				return new List<KeyValuePair<string, int>>(_list);
 			}
 		}
 	}

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using Newtonsoft.Json;
@@ -11,9 +12,9 @@ using Xunit;
 namespace Core.Tests
 {
     /// <summary>
-    /// Rules of IP protection's lists (the v3 tunnel list bundle and the v1 black, grey and curated
-    /// lists it falls back to) and of the local block events sent with the sync. The downloaders
-    /// are internal, so they are reached by reflection.
+    /// Rules of IP protection's lists (the v3 and v2 tunnel list bundles, the server id, and the v1
+    /// black, grey and curated lists v3 falls back to) and of the local block events sent with the
+    /// sync. The downloaders are internal, so they are reached by reflection.
     /// </summary>
     public class IpListsTests : IDisposable
     {
@@ -97,6 +98,41 @@ namespace Core.Tests
             Assert.Equal("10.0.0.1/32", got.black);
             Assert.Equal("10.0.0.4/32", got.grey);
             Assert.Equal("10.0.0.4/32", got.curated);
+        }
+
+        [Fact]
+        public void V2ListRepeatedUnderANewETagKeepsTheCachedLists()
+        {
+            ListServer server = new ListServer();
+            object lists = NewDownloader("IpTunnelListV2Downloader", server);
+            server.Body = V3List("10.0.0.1/32 b\n10.0.0.4/32 gc\n");
+            server.Headers["ETag"] = "e1";
+            DownloadV2(lists);
+
+            server.Headers["ETag"] = "e2";
+            var got = DownloadV2(lists);
+            Assert.True(got.ok);
+            Assert.Equal("10.0.0.1/32", got.black);
+            Assert.Equal("10.0.0.4/32", got.curated);
+            Assert.Equal("10.0.0.1/32", DownloadV2(lists).black);
+        }
+
+        [Fact]
+        public void ServerIdAndListSetKeepEveryValue()
+        {
+            ListServer server = new ListServer();
+            object ids = Activator.CreateInstance(typeof(ITransport).Assembly.GetType("Core.IpfServerIdDownloader", true), server, new TestLogger());
+            object[] args = { "lists.example", (ushort)0, null, false };
+            MethodInfo download = ids.GetType().GetMethod("Download");
+            server.Body = "s1\n";
+            Assert.True((bool)download.Invoke(ids, args));
+            server.Body = " \n";
+            Assert.False((bool)download.Invoke(ids, args));
+            Assert.Equal("s1", args[2]);
+
+            // The first line (the list's serial number) is skipped; every host after it is kept.
+            MethodInfo listAsSet = typeof(ITransport).Assembly.GetType("Core.IpTunnelListV3Downloader", true).GetMethod("ListAsSet");
+            Assert.Equal(new[] { "10.0.0.1/32", "10.0.0.2/32" }, ((HashSet<string>)listAsSet.Invoke(null, new object[] { "7\n10.0.0.1/32\n10.0.0.2/32\n" })).OrderBy(h => h));
         }
 
         [Fact]
@@ -228,6 +264,13 @@ namespace Core.Tests
             return (ok, (string)args[6], (string)args[7], (string)args[8], (bool)args[9]);
         }
 
+        private static (bool ok, string black, string curated) DownloadV2(object downloader)
+        {
+            object[] args = { "lists.example", (ushort)0, "DEVICE", "bundle", null, null, null, null, false };
+            bool ok = (bool)downloader.GetType().GetMethod("Download").Invoke(downloader, args);
+            return (ok, (string)args[5], (string)args[7]);
+        }
+
         private static (bool ok, string data, bool newData) DownloadV1(object downloader)
         {
             object[] args = { "lists.example", (ushort)0, "DEVICE", null, false };
@@ -275,8 +318,8 @@ namespace Core.Tests
             public bool SendWebPOST(string sServer, bool allowKeepAlive, bool handleRedirect, string sPostData, string userAgentString, out string serverResponseMessage) { throw new NotSupportedException(); }
             public bool SendWebGET(string sServer, bool allowKeepAlive, out string serverResponseMessage) { throw new NotSupportedException(); }
             public bool SendWebGET(string sServer, bool allowKeepAlive, string userAgentString, out string serverResponseMessage) { throw new NotSupportedException(); }
-            public bool SendWebGET(string sServer, bool allowKeepalive, string userAgentString, out Dictionary<string, string> headers, out string serverResponseMessage) { throw new NotSupportedException(); }
-            public bool SendWebHEAD(string server, bool allowKeepAlive, string userAgentString, out Dictionary<string, string> headers) { throw new NotSupportedException(); }
+            public bool SendWebGET(string sServer, bool allowKeepalive, string userAgentString, out Dictionary<string, string> headers, out string serverResponseMessage) { return SendWebGET(sServer, allowKeepalive, out headers, out serverResponseMessage); }
+            public bool SendWebHEAD(string server, bool allowKeepAlive, string userAgentString, out Dictionary<string, string> headers) { return SendWebHEAD(server, allowKeepAlive, out headers); }
             public bool IsReachable(string sServer) { throw new NotSupportedException(); }
         }
     }
