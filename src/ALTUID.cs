@@ -20,7 +20,7 @@ namespace Core
 		}
 		
 		/// <summary>
-		/// Values go in unescaped, so a value holding '&amp;' or '=' changes how the body splits.
+		/// Values are form-encoded, so a value holding '&amp;' or '=' stays within its field.
 		/// Add throws on a duplicate key, so each key may appear only once.
 		/// </summary>
 		private string requestBody(string username, AuthType authType, string clientIP, string deviceID, string altUID)
@@ -37,7 +37,7 @@ namespace Core
 			List<string> queryStrings = new List<string>();
 			foreach (KeyValuePair<string, string> pair in urlProperties)
 			{
-				queryStrings.Add(string.Format("{0}={1}", pair.Key, pair.Value));
+				queryStrings.Add(string.Format("{0}={1}", pair.Key, System.Net.WebUtility.UrlEncode(pair.Value)));
 			}
 			
 			string postBody = String.Join("&", queryStrings.ToArray());

@@ -240,7 +240,7 @@ namespace Core
 				// backoff interval here.
 				_syncTimer.Start();
 			});
-			return false;
+			return true;
 		}
 
         public void Stop()

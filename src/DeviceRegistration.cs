@@ -88,6 +88,8 @@ namespace Core
             {
                 _nicWatcher.AdapterChangeEvent -= adapterChangeOccured;
             }
+            Stop();
+            _fileSystemWatcher.Dispose();
         }
 
         private void adapterChangeOccured()

@@ -141,7 +141,7 @@ namespace Core
             catch (Exception)
             {
                 // basic comparison instead, just to prevent algorithmic errors
-                return currentVersion != _manifest.NextVersion;
+                return _manifest.NextVersion != null && currentVersion != _manifest.NextVersion;
             }
 
             // we need to do a basic version number comparison

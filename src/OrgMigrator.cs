@@ -186,9 +186,9 @@ namespace Core
 
             try
             {
-                // This is set before any early return and is never cleared. After one attempt in
-                // this process, every later policy is ignored, even when the org already matched
-                // or the migration threw.
+                // This is set before any early return and stays set only once a migration has
+                // triggered the restart. A matching org or a failed attempt clears it, so a later
+                // policy is still evaluated.
                 _migrationInProgress = true;
 
                 // Assumes ApplyRegistrationDetails has supplied _orgInfo. If it has not, this
@@ -196,6 +196,7 @@ namespace Core
                 if (_orgInfo.OrganizationId == destOrgId)
                 {
                     _logger.LogDebug("Destination org id matches current org id ({0}); no need for migration", _orgInfo.OrganizationId);
+                    _migrationInProgress = false;
                     return;
                 }
 
@@ -218,11 +219,20 @@ namespace Core
 
                 _logger.LogInfo("backing up orginfo.json...");
                 // Between this move and the write below, OrgInfo.json does not exist. If the write
-                // fails, only the .from copy remains.
+                // fails, the .from copy is moved back.
                 File.Move(_orgInfoPath, _fromOrgInfoFile);
 
                 _logger.LogInfo("writing new orginfo.json...");
-                File.WriteAllText(_orgInfoPath, migratingOrgInfo);
+                try
+                {
+                    File.WriteAllText(_orgInfoPath, migratingOrgInfo);
+                }
+                catch (Exception)
+                {
+                    File.Delete(_orgInfoPath);
+                    File.Move(_fromOrgInfoFile, _orgInfoPath);
+                    throw;
+                }
 
                 // just in case...
                 _logger.LogInfo("new org info: {0}", migratingOrgInfo);
@@ -241,6 +251,7 @@ namespace Core
             }
             catch (Exception exception)
             {
+                _migrationInProgress = false;
                 _logger.LogError("Exception occurred while attempting to migrate this device ({0}) to org {1}: {2}", _config.DeviceId, destOrgId, exception);
             }
         }

@@ -90,7 +90,7 @@ namespace Core
                 {
                     new Thread(() =>
                     {
-                        HandleDownloadState();
+                        ProcessDownloadTimerElapsed();
                     }).Start();
                 }
             }
@@ -290,8 +290,14 @@ namespace Core
             if (!_downloadBlocked)
             {
                 _downloadBlocked = true;
-                HandleDownloadState();
-                _downloadBlocked = false;
+                try
+                {
+                    HandleDownloadState();
+                }
+                finally
+                {
+                    _downloadBlocked = false;
+                }
             }
             else
             {

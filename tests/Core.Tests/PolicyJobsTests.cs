@@ -1,13 +1,16 @@
+using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Xunit;
 using ErcError = Core.AnyConnectAPI.ErcError;
 
 namespace Core.Tests
 {
     /// <summary>
-    /// What a policy sets off besides DNS protection: diagnostics uploaded through the beacon, and
-    /// the roaming profile provisioned for IP protection and handed to the host.
+    /// What a policy sets off besides DNS protection: diagnostics uploaded through the beacon, the
+    /// roaming profile provisioned for IP protection and handed to the host, an org migration, and
+    /// the upgrade download.
     /// </summary>
     public class PolicyJobsTests
     {
@@ -52,6 +55,52 @@ namespace Core.Tests
                     Assert.Matches("^[0-9a-f]{32}$", aes.DecryptString(stored.Secret));
                 }
                 Assert.NotEqual(0UL, stored.CreationTime);
+            }
+        }
+
+        [Fact]
+        public void OrgMigrationStillRunsAfterAPolicyNamingTheCurrentOrg()
+        {
+            string dir = PluginRun.NewFolder();
+            File.WriteAllText(Path.Combine(dir, "OrgInfo.json"), PluginRun.OrgInfo);
+            Restarter restarter = new Restarter();
+            OrgMigrator migrator = new OrgMigrator(new TestLogger(), dir, restarter);
+            AssetSync sync = new AssetSync(new Logging("sync", dir, true, true, true), dir, null, null, null, null, null, null, null, null, null, null, false, null);
+            migrator.ApplyRegistrationDetails(sync, JSONHandler.Deserialize<OrgInfoData>(PluginRun.OrgInfo), new ConfigData { DeviceId = "00AA" });
+
+            foreach (string org in new[] { "1234567", "7777777" })
+            {
+                migrator.ApplyPolicyAndProfile(new SyncResponseData { OrgInfo = new OrgInfoData { OrganizationId = org, UserId = "1", Fingerprint = "f" } }, null, false);
+            }
+            Assert.Equal(1, restarter.Restarts);
+            Assert.Contains("\"7777777\"", File.ReadAllText(Path.Combine(dir, "OrgInfo.json")));
+            Assert.Contains("\"1234567\"", File.ReadAllText(Path.Combine(dir, "OrgInfo.json.from")));
+        }
+
+        [Fact]
+        public void UpgradeDownloadRunsAgainAfterAFailedRunAndNoNextVersionIsNoUpgrade()
+        {
+            UpgradeDownloader upgrades = new UpgradeDownloader(new TestLogger(), null, null, PluginRun.NewFolder());
+            upgrades._lastSyncData = new SyncResponseData { ManifestUrl = "http://127.0.0.1/m.json" };
+            MethodInfo run = typeof(UpgradeDownloader).GetMethod("ProcessDownloadTimerElapsed", BindingFlags.NonPublic | BindingFlags.Instance);
+            for (int i = 0; i < 2; i++)
+            {
+                // A policy without a download path fails the run (each time, not only the first).
+                TargetInvocationException failed = Assert.Throws<TargetInvocationException>(() => run.Invoke(upgrades, null));
+                Assert.IsType<NullReferenceException>(failed.InnerException);
+            }
+
+            Assert.False(new ManifestHandler(new ManifestHandler.Manifest()).IsNewerVersionAvailable("5.0.0"));
+            Assert.True(new ManifestHandler(new ManifestHandler.Manifest { NextVersion = "5.0.1" }).IsNewerVersionAvailable("5.0.0"));
+        }
+
+        private sealed class Restarter : IServiceRestarter
+        {
+            public int Restarts;
+
+            public void TriggerRestart()
+            {
+                Restarts++;
             }
         }
     }
