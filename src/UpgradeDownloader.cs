@@ -294,6 +294,11 @@ namespace Core
                 {
                     HandleDownloadState();
                 }
+                catch (Exception exc)
+                {
+                    // a run started by a policy is on a thread of its own, where this would end the process
+                    _logger.LogError("download run failed: {0}", exc);
+                }
                 finally
                 {
                     _downloadBlocked = false;

@@ -80,15 +80,14 @@ namespace Core.Tests
         [Fact]
         public void UpgradeDownloadRunsAgainAfterAFailedRunAndNoNextVersionIsNoUpgrade()
         {
-            UpgradeDownloader upgrades = new UpgradeDownloader(new TestLogger(), null, null, PluginRun.NewFolder());
+            TestLogger log = new TestLogger();
+            UpgradeDownloader upgrades = new UpgradeDownloader(log, null, null, PluginRun.NewFolder());
             upgrades._lastSyncData = new SyncResponseData { ManifestUrl = "http://127.0.0.1/m.json" };
             MethodInfo run = typeof(UpgradeDownloader).GetMethod("ProcessDownloadTimerElapsed", BindingFlags.NonPublic | BindingFlags.Instance);
-            for (int i = 0; i < 2; i++)
-            {
-                // A policy without a download path fails the run (each time, not only the first).
-                TargetInvocationException failed = Assert.Throws<TargetInvocationException>(() => run.Invoke(upgrades, null));
-                Assert.IsType<NullReferenceException>(failed.InnerException);
-            }
+            // A policy without a download path fails the run, logged, not thrown (each time, not only the first).
+            run.Invoke(upgrades, null);
+            run.Invoke(upgrades, null);
+            Assert.Equal(2, log.Lines.Count(l => l.StartsWith("ERROR download run failed") && l.Contains("NullReferenceException")));
 
             Assert.False(new ManifestHandler(new ManifestHandler.Manifest()).IsNewerVersionAvailable("5.0.0"));
             Assert.True(new ManifestHandler(new ManifestHandler.Manifest { NextVersion = "5.0.1" }).IsNewerVersionAvailable("5.0.0"));
