@@ -412,9 +412,13 @@ namespace Core
                 primaryResolvers = new string[] { PririRenResolverAddressV6 };
             }
 
+            // Null is turned into an empty array so that iteration is safe.
+            if (secondaryResolvers == null)
+            {
+                secondaryResolvers = new string[] {};
+            }
+
             _primaryResolverCandidates = primaryResolvers;
-            // Unlike the IPv4 classes, null is stored as it is here, so
-            // OdnsResolverSecondaryCandidates may return null.
             _secondaryResolverCandidates = secondaryResolvers; // Not used.
         }
 
@@ -527,8 +531,13 @@ namespace Core
                 primaryResolvers = new string[] { PririRenResolverAddressV6 };
             }
 
+            // Null is turned into an empty array so that iteration is safe.
+            if (secondaryResolvers == null)
+            {
+                secondaryResolvers = new string[] {};
+            }
+
             _primaryResolverCandidates = primaryResolvers;
-            // Null is stored as it is here, so OdnsResolverSecondaryCandidates may return null.
             _secondaryResolverCandidates = secondaryResolvers; // Not used.
         }
 

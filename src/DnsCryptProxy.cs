@@ -71,6 +71,8 @@ namespace Core
                 state = other.state;
                 whitelist.AddRange(other.whitelist);
                 userGuid = other.userGuid;
+                userUPN = other.userUPN;
+                userSAM = other.userSAM;
                 extraWhitelistEntries.AddRange(other.extraWhitelistEntries);
                 orgId = other.orgId;
                 internalIP = other.internalIP;
@@ -500,7 +502,7 @@ namespace Core
                                 if( NicUtils.IsSiteLocalAnyCast( backupResolver ) )
                                 {
                                     var isAnyCastSiteLocalFlagSet = (int)Core.Flags.GetFlags( logger ).IncludeAnyCastSiteLocalResolvers != 0;
-                                    if( isAnyCastSiteLocalFlagSet )
+                                    if( !isAnyCastSiteLocalFlagSet )
                                     {
                                         logger.LogTrace( "{0} is a site-local dns address; it will be ignored", backupResolver );
                                         continue;
@@ -973,6 +975,8 @@ namespace Core
         {
             lock( _lock )
             {
+                // the process is gone; its pid may be reused, so it is no longer ours to kill
+                _prevPids.Remove( ( (Process)sender ).Id );
                 if( false == _stop && false == s_killall )
                 {
                     var now = DateTime.Now;
@@ -1105,6 +1109,7 @@ namespace Core
                     {
                         _logger.LogWarn("Unexpected exception while waiting for {0} process {1} to die: {2}", ProcName, prev.Id, e);
                     }
+                    prev.Dispose();
                 }
 
                 foreach( var r in pruneList )
@@ -1168,6 +1173,11 @@ namespace Core
                         _logger.LogWarn( "Failed to kill {0} process {1}", ProcName, pid );
                     }
 
+                    if( _dnscryptProcess.HasExited )
+                    {
+                        _prevPids.Remove( _dnscryptProcess.Id );
+                    }
+                    _dnscryptProcess.Dispose();
                     _dnscryptProcess = null;
                 }
             }

@@ -19,8 +19,14 @@ namespace Core
                 primaryResolvers = new string[] { OpenDNSResolverAddressV6 };
             }
 
+            // A null secondary list becomes an empty array, so callers can iterate it without a
+            // null check.
+            if (secondaryResolvers == null)
+            {
+                secondaryResolvers = new string[0];
+            }
+
             _primaryResolverCandidates = primaryResolvers;
-            // The secondary list is stored exactly as passed, with no defaulting.
             _secondaryResolverCandidates = secondaryResolvers;
         }
 

@@ -133,6 +133,9 @@ namespace Core
                     {
                         using (TcpClient tcp = new TcpClient(dnsIpAddress, nPort))
                         {
+                            // A resolver that accepts but never answers ends the read below with
+                            // an exception after the same wait as over UDP.
+                            tcp.ReceiveTimeout = passedNetworkTimeoutSec * 1000;
                             NetworkStream stream = tcp.GetStream();
 
                             byte[] packet = dnsPacket.GetPacket();
@@ -153,9 +156,15 @@ namespace Core
 
                             byte[] r_bytes = new byte[2048];
 
-                            // Only a single Read is made. A reply longer than 2048 bytes, or one
-                            // split across TCP segments, is cut off at what this Read returns.
+                            // Reads until the whole message its length prefix gives has arrived,
+                            // however many segments it takes, or the connection ends.
                             int recv = stream.Read(r_bytes, 0, r_bytes.Length);
+                            int total = recv >= 2 ? ((r_bytes[0] << 8) | r_bytes[1]) + 2 : recv;
+                            Array.Resize(ref r_bytes, Math.Max(total, r_bytes.Length));
+                            for (int n = 1; recv < total && n > 0; recv += n)
+                            {
+                                n = stream.Read(r_bytes, recv, total - recv);
+                            }
                             if (recv > 0)
                             {
                                 // The 2-byte length prefix is skipped. A read of a single byte

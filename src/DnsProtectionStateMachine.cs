@@ -546,8 +546,7 @@ namespace Core
             }
 
 
-            // The guard tests SplitDnsDomains for null while the body uses SplitIncludeNetworks.
-            if (v1.details.SplitDnsDomains != null && v2.details.SplitDnsDomains != null)
+            if (v1.details.SplitIncludeNetworks != null && v2.details.SplitIncludeNetworks != null)
             {
                 if (v1.details.SplitIncludeNetworks.Length != v2.details.SplitIncludeNetworks.Length)
                 {
@@ -1077,9 +1076,9 @@ namespace Core
             logString.Append("vpn state: ").Append(tmp.details.State);
             logString.Append(", split dns: ").Append(tmp.details.SplitDns);
             logString.Append(", tunnel all dns: ").Append(tmp.details.TunnelAllDns);
-            // Throws if SplitDnsDomains or SplitIncludeNetworks is null.
-            logString.Append(", split dns domains: [").Append(string.Join(", ", tmp.details.SplitDnsDomains.ToArray())).Append("]");
-            logString.Append(", split include networks: [").Append(string.Join(", ", tmp.details.SplitIncludeNetworks.ToArray())).Append("]");
+            // A null SplitDnsDomains or SplitIncludeNetworks is shown as an empty list.
+            logString.Append(", split dns domains: [").Append(string.Join(", ", (tmp.details.SplitDnsDomains ?? new string[0]).ToArray())).Append("]");
+            logString.Append(", split include networks: [").Append(string.Join(", ", (tmp.details.SplitIncludeNetworks ?? new string[0]).ToArray())).Append("]");
 
             _logger.LogDebug("AnyConnect vpn is {0}", tmp.details.State);
             bool resetTheStateMachine = false;
@@ -1105,7 +1104,7 @@ namespace Core
                 if (tmp.details.SplitDns)
                 {
                     // Build the whitelist array
-                    foreach (String domain in tmp.details.SplitDnsDomains)
+                    foreach (String domain in tmp.details.SplitDnsDomains ?? new string[0])
                     {
                         networks.Add(domain);
                         // Both the domain and its wildcard form are whitelisted. For example,
@@ -1114,7 +1113,7 @@ namespace Core
                             networks.Add("*." + domain);
                     }
 
-                    foreach (String network in tmp.details.SplitIncludeNetworks)
+                    foreach (String network in tmp.details.SplitIncludeNetworks ?? new string[0])
                     {
                         foreach (String reverseDns in ToReverseDnsNotation(_logger, network))
                         {
@@ -1786,7 +1785,7 @@ namespace Core
             
             bool stackEnabled = true;
             // For each family, a Disable flag beats an Enable flag, which beats policy. Without a
-            // policy, IPv4 counts as disabled.
+            // policy, the stack counts as disabled.
             if (_addressFamily == AddressFamily.InterNetwork)
             {
                 if (Flags.GetFlags(_logger).Disable4)
@@ -1817,7 +1816,7 @@ namespace Core
                 {
                     stackEnabled = true;
                 }
-                else if (_pendingPolicy.EnabledDns6)
+                else if (_pendingPolicy != null && _pendingPolicy.EnabledDns6)
                 {
                     stackEnabled = true;
                 }
@@ -2456,6 +2455,8 @@ namespace Core
             {
                 if (_pendingPolicy.Whitelist != null && _currentPolicy.Whitelist != null)
                     updatedWhitelist = !_pendingPolicy.Whitelist.SequenceEqual(_currentPolicy.Whitelist);
+                else
+                    updatedWhitelist = _pendingPolicy.Whitelist != _currentPolicy.Whitelist;
             }
 
             if (updatedWhitelist)
@@ -2513,7 +2514,7 @@ namespace Core
             {
                 enable6 = true;
             }
-            else if (_pendingPolicy.EnabledDns6)
+            else if (_pendingPolicy != null && _pendingPolicy.EnabledDns6)
             {
                 enable6 = true;
             }
@@ -2532,7 +2533,7 @@ namespace Core
             {
                 enable4 = true;
             }
-            else if (_pendingPolicy.EnabledDns4)
+            else if (_pendingPolicy != null && _pendingPolicy.EnabledDns4)
             {
                 enable4 = true;
             }
@@ -2604,7 +2605,7 @@ namespace Core
             IDnsCryptProxy proxyToUse = null;
             // Switches generation when policy or a flag differs from the running one. The old
             // proxy is stopped before the reference is replaced.
-            if (_pendingPolicy.UseOriginalDNSCryptProxy || Flags.GetFlags(_logger).UseOriginalDNSCryptProxy)
+            if ((_pendingPolicy != null && _pendingPolicy.UseOriginalDNSCryptProxy) || Flags.GetFlags(_logger).UseOriginalDNSCryptProxy)
             {
                 if (1 != _proxy.DCPVersion)
                 {
@@ -2963,8 +2964,8 @@ namespace Core
                         // Removes the proxy's own address. Otherwise a probe "through the
                         // resolvers" would just reach the proxy again.
                         resolvers.RemoveAll(x => _proxy.Localhost == x);
-                        // If we're configured to, then we remove any adlocal resolvers from the probe list
-                        if (Flags.GetFlags(_logger).IncludeAnyCastSiteLocalResolvers != 0)
+                        // Unless we're configured to include them, we remove any adlocal resolvers from the probe list
+                        if (Flags.GetFlags(_logger).IncludeAnyCastSiteLocalResolvers == 0)
                         {
                             resolvers.RemoveAll(x => NicUtils.IsSiteLocalAnyCast(x));
                         }
@@ -3046,6 +3047,7 @@ namespace Core
 
                             if (_networkChanged)
                             {
+                                interrupted = true;
                                 customerNetworkCheckTime = DateTime.MinValue;
                                 _logger.LogDebug("network change occurred during customer network probe; ignoring probe results.  The probe will occur again on next probe cycle.");
                                 return;
@@ -3744,12 +3746,12 @@ namespace Core
             {
                 lock (_lock)
                 {
-                    // Throws if there is no pending policy. Disable flags are not considered here.
+                    // Disable flags are not considered here.
                     bool stackEnabled = (_addressFamily == AddressFamily.InterNetwork
-                                            && (_pendingPolicy.EnabledDns4 || Flags.GetFlags(_logger).Enable4))
+                                            && ((_pendingPolicy != null && _pendingPolicy.EnabledDns4) || Flags.GetFlags(_logger).Enable4))
                                         ||
                                         (_addressFamily == AddressFamily.InterNetworkV6
-                                            && (_pendingPolicy.EnabledDns6 || Flags.GetFlags(_logger).Enable6));
+                                            && ((_pendingPolicy != null && _pendingPolicy.EnabledDns6) || Flags.GetFlags(_logger).Enable6));
                     // hitting this branch means the network hasn't been seen to have an available umbrella public resolver, even though they are configured to be present
                     bool suppressWarnings = _orgInfo.SuppressWarningsUntilUmbrellaIsAvailable &&
                         !_publicUmbrellaResolversWereSeen;

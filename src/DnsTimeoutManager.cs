@@ -346,8 +346,8 @@ namespace Core
             }
 
             // The delay is always worked out again from the final global timeout. For example, 13
-            // gives (13-1)/2 = 6.0, whatever per-resolver value was calculated above.
-            perResolverDelay = (globalTimeout - 1) / 2.0;
+            // with 4 resolvers gives (13-1)/4 = 3.0, whatever per-resolver value was calculated above.
+            perResolverDelay = (globalTimeout - 1) / (double)resolverCount;
         }
 
     }

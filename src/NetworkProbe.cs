@@ -594,12 +594,20 @@ namespace Core
                             // collect the data
                             IPEndPoint remoteIP = new IPEndPoint(IPAddress.Any, 0);
                             // The response is stored at the same index as its destination, which
-                            // keeps the returned array aligned with the input list.
-                            packets[ctr].SetReceivePacket(clients[ctr].EndReceive(asyncResults[ctr], ref remoteIP));
+                            // keeps the returned array aligned with the input list. An error in
+                            // place of a reply (e.g. port unreachable) leaves the entry null.
+                            try
+                            {
+                                packets[ctr].SetReceivePacket(clients[ctr].EndReceive(asyncResults[ctr], ref remoteIP));
+                            }
+                            catch(SocketException)
+                            {
+                                packets[ctr] = null;
+                            }
                             clients[ctr].Close();
                             clients[ctr] = null;
                             asyncResults[ctr] = null;
-                            returnPackets[ctr] = packets[ctr].GetResponsePacket();
+                            returnPackets[ctr] = null == packets[ctr] ? null : packets[ctr].GetResponsePacket();
                             packets[ctr] = null;
                         }
                     }
@@ -706,11 +714,18 @@ namespace Core
                         {
                             // collect the data
                             IPEndPoint remoteIP = new IPEndPoint(IPAddress.Any, 0);
-                            packets[ctr].SetReceivePacket(clients[ctr].EndReceive(asyncResults[ctr], ref remoteIP));
+                            try
+                            {
+                                packets[ctr].SetReceivePacket(clients[ctr].EndReceive(asyncResults[ctr], ref remoteIP));
+                            }
+                            catch(SocketException)
+                            {
+                                packets[ctr] = null;
+                            }
                             clients[ctr].Close();
                             clients[ctr] = null;
                             asyncResults[ctr] = null;
-                            returnPackets[ctr] = packets[ctr].GetResponsePacket();
+                            returnPackets[ctr] = null == packets[ctr] ? null : packets[ctr].GetResponsePacket();
                             packets[ctr] = null;
                         }
                     }

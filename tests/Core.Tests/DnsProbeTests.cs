@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Core.Tests
@@ -162,9 +163,10 @@ namespace Core.Tests
         [Fact]
         public void TruncatedUdpReplyIsAskedAgainOverTcpAndTheTcpAnswerIsUsed()
         {
+            bool tcpAnswers = true;
             using (TestDnsResponder dns = new TestDnsResponder(Server, 53,
                 q => Reply(q, 0, true, Answer(TypeTXT, Txt("orgid 1"))),
-                q => Reply(q, 0, false, Answer(TypeTXT, Txt("orgid 2")), Answer(TypeTXT, Txt("bundle 3")))))
+                q => tcpAnswers ? Reply(q, 0, false, Answer(TypeTXT, Txt("orgid 2")), Answer(TypeTXT, Txt("bundle 3"))) : null))
             {
                 DnsProbeResult result = new DnsProbe().ProbeWithEDNS(Log, Server, "debug.opendns.com");
 
@@ -175,6 +177,12 @@ namespace Core.Tests
                 Assert.Equal(2, result.txtRecordCount);
                 Assert.Equal("2", result.orgId);
                 Assert.Equal("3", result.bundleId);
+
+                // A resolver that takes the TCP connection but never answers does not hold the
+                // probe past its wait.
+                tcpAnswers = false;
+                Assert.True(Task.Run(() => new DnsProbe().ProbeWithEDNS(Log, Server, "debug.opendns.com")).Wait(15000));
+                Assert.Equal(2, dns.TcpQueries.Count);
             }
         }
 

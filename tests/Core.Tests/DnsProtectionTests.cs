@@ -90,6 +90,15 @@ namespace Core.Tests
 
                 Assert.Equal(ErcError.Success, run.Api.VpnStateChanged(Vpn("disconnected", "", false, false, "", "trusted")));
                 Assert.True(run.WaitForOutput("DnsProtectionStateChanged(InterNetwork, CalranexTrustedNetwork)"), run.Output);
+
+                // A disconnected event without the split lists is applied too.
+                int encrypted = Count(run.Output, Encrypted);
+                Assert.Equal(ErcError.Success, run.Api.VpnStateChanged("{\"version\":1,\"vpn_ipv4\":{\"state\":\"disconnected\"},\"tnd\":\"untrusted\"}"));
+                Assert.True(PluginRun.WaitFor(() => Count(run.Output, Encrypted) > encrypted), run.Output);
+
+                // A policy that drops its whitelist takes the entries out of the proxy's.
+                File.WriteAllText(cloud.PolicyFile, Policy.Replace("\"whitelist\":[\"intranet.example.test\"],", string.Empty));
+                Assert.True(PluginRun.WaitFor(() => !run.DataFile("proxy_allowlist4.txt").Contains("intranet.example.test")), run.DataFile("proxy_allowlist4.txt"));
             });
         }
 
@@ -179,6 +188,22 @@ namespace Core.Tests
             string withGuid = proxy.For(p, new List<string>());
             Assert.Contains(" --adUserGuidHash=" + Identity.ObfuscateGuid(p.userGuid), withGuid);
             Assert.DoesNotContain("--adUpnHash", withGuid);
+
+            // A copy of the parameters keeps the user's identity.
+            p.userGuid = string.Empty;
+            Assert.Contains(" --adUpnHash=" + Identity.ObfuscateUPN(Identity.NormalizeUPN(p.userUPN)),
+                proxy.For(new DnsCryptProxy.ExecutionParameters(p), new List<string>()));
+        }
+
+        [Fact]
+        public void NegativeDnsTimeoutSettingIsTheDelayForEachResolver()
+        {
+            DnsTimeoutManager timeouts = new DnsTimeoutManager(new TestLogger(), null, Path.GetTempPath(), null) { SpecifiedDnsTimeout = -3 };
+            double perResolver;
+            int total;
+            timeouts.CalculateDnsTimeouts(4, out perResolver, out total);
+            Assert.Equal(13, total);
+            Assert.Equal(3.0, perResolver);
         }
 
         [Fact]

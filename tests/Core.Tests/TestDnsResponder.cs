@@ -9,8 +9,9 @@ namespace Core.Tests
 {
     /// <summary>
     /// A DNS server for tests on one loopback address. It records every query it receives and
-    /// sends back what the test's reply function returns for it (null sends nothing). TCP is
-    /// served, with the 2-byte length prefix, only when a TCP reply function is given.
+    /// sends back what the test's reply function returns for it (null sends nothing; over TCP it
+    /// keeps the connection open until disposal). TCP is served, with the 2-byte length prefix,
+    /// only when a TCP reply function is given.
     /// </summary>
     internal sealed class TestDnsResponder : IDisposable
     {
@@ -153,6 +154,10 @@ namespace Core.Tests
                         framed[1] = (byte)reply.Length;
                         Buffer.BlockCopy(reply, 0, framed, 2, reply.Length);
                         stream.Write(framed, 0, framed.Length);
+                    }
+                    while (reply == null && !_stopping)
+                    {
+                        Thread.Sleep(5);
                     }
                 }
             }
