@@ -127,15 +127,14 @@ namespace Core
 
         public List<NicInfo> BuildNicInfos(INetworkInterface[] nics, AddressFamily af)
         {
-            // Filtering and details use IPv4 regardless of the af argument.
-            INetworkInterface[] activeNics = NicUtils.FilterForActiveNics(nics, AddressFamily.InterNetwork);
+            INetworkInterface[] activeNics = NicUtils.FilterForActiveNics(nics, af);
             List<NicInfo> nicInfos = new List<NicInfo>(activeNics.Length);
             foreach (INetworkInterface nic in activeNics)
             {
                 var nicInfo = new NicInfo
                 {
-                    details = new NicDetails(_logging, _net, nic, AddressFamily.InterNetwork),
-                    unicastAddresses = NicUtils.GetUnicastAddresses(nic, AddressFamily.InterNetwork)
+                    details = new NicDetails(_logging, _net, nic, af),
+                    unicastAddresses = NicUtils.GetUnicastAddresses(nic, af)
                 };
                 nicInfos.Add(nicInfo);
             }
@@ -231,9 +230,8 @@ namespace Core
         {
             INetworkInterface[] ignoredNics;
             INetworkInterface[] filteredNics = NicUtils.FilterForActiveNics(GetAllNics(out ignoredNics), af);
-            // extraIgnoredNics applies the same filter again to already filtered NICs, so
-            // ignoredIds holds the same ids as the returned list.
-            INetworkInterface[] extraIgnoredNics = NicUtils.FilterForActiveNics(filteredNics, af);
+            // extraIgnoredNics holds the active NICs among those the watcher ignores.
+            INetworkInterface[] extraIgnoredNics = NicUtils.FilterForActiveNics(ignoredNics, af);
 
             List<string> ids = new List<string>(filteredNics.Length);
             foreach (var ifc in filteredNics)
@@ -325,20 +323,23 @@ namespace Core
             DnsRedirectionChoice previousDnsRedirectionChoice = previousChoice;
             bool succeeded = NotifyStopDnsRedirection(af);
 
-            // in case we've specified nicDetails, we should report the event and update the current choice
+            if (succeeded)
+            {
+                if (AddressFamily.InterNetwork == af)
+                {
+                    _choiceV4 = DnsRedirectionChoice.UseDefault;
+                }
+                else if (AddressFamily.InterNetworkV6 == af)
+                {
+                    _choiceV6 = DnsRedirectionChoice.UseDefault;
+                }
+            }
+
+            // in case we've specified nicDetails, we should report the event
             if (nicDetails != null)
             {
                 if (succeeded)
                 {
-                    if (AddressFamily.InterNetwork == af)
-                    {
-                        _choiceV4 = DnsRedirectionChoice.UseDefault;
-                    }
-                    else if (AddressFamily.InterNetworkV6 == af)
-                    {
-                        _choiceV6 = DnsRedirectionChoice.UseDefault;
-                    }
-
                     previousChoice = DnsRedirectionChoice.UseDefault;
                     if (RedirectionChangeAppliedEvent != null)
                     {
@@ -574,9 +575,7 @@ namespace Core
                 // Clearing the pids also means a later NotifyStartDnsRedirection returns false
                 // until new proxy details arrive.
                 _ipv4Details.ignorePids.Clear();
-                // Unlike start and stop, this skip ignores the failed flag, so an identical
-                // request after a failed send is not retried.
-                if (_ipv4Details.Equals(_lastIpv4Details)) // don't do anything if request is same as before (and successful)
+                if (_ipv4Details.Equals(_lastIpv4Details) && !_previousIPv4RedirectionFailed) // don't do anything if request is same as before (and successful)
                 {
                     return true;
                 }
@@ -595,13 +594,14 @@ namespace Core
                 );
                 var status = rc == 0;
                 _logging.LogDebug("notification {0}", status ? "succeeded" : "failed");
+                _previousIPv4RedirectionFailed = !status;
                 return status;
             }
             else if (AddressFamily.InterNetworkV6 == af)
             {
                 _ipv6Details.redirect = false;
                 _ipv6Details.ignorePids.Clear();
-                if (_ipv6Details.Equals(_lastIpv6Details)) // don't do anything if request is same as before (and successful)
+                if (_ipv6Details.Equals(_lastIpv6Details) && !_previousIPv6RedirectionFailed) // don't do anything if request is same as before (and successful)
                 {
                     return true;
                 }
@@ -619,6 +619,7 @@ namespace Core
                 );
                 var status = rc == 0;
                 _logging.LogDebug("notification {0}", status ? "succeeded" : "failed");
+                _previousIPv6RedirectionFailed = !status;
                 return status;
             }
             // Unknown address families count as success here but as failure in
@@ -657,7 +658,7 @@ namespace Core
                 _ipv4Details.whitelist.Clear();
                 _ipv4Details.whitelist.AddRange(whitelist);
 
-                if (_ipv4Details.Equals(_lastIpv4Details)) // don't do anything if request is same as before (and successful)
+                if (_ipv4Details.Equals(_lastIpv4Details) && !_previousIPv4RedirectionFailed) // don't do anything if request is same as before (and successful)
                 {
                     return true;
                 }
@@ -671,6 +672,7 @@ namespace Core
 
                 var status = rc == 0;
                 _logging.LogDebug("notification {0}", status ? "succeeded" : "failed");
+                _previousIPv4RedirectionFailed = !status;
                 return status;
             }
             else if (AddressFamily.InterNetworkV6 == af)
@@ -682,7 +684,7 @@ namespace Core
                 _ipv6Details.whitelist.Clear();
                 _ipv6Details.whitelist.AddRange(whitelist);
 
-                if (_ipv6Details.Equals(_lastIpv6Details)) // don't do anything if request is same as before (and successful)
+                if (_ipv6Details.Equals(_lastIpv6Details) && !_previousIPv6RedirectionFailed) // don't do anything if request is same as before (and successful)
                 {
                     return true;
                 }
@@ -694,6 +696,7 @@ namespace Core
 
                 var status = rc == 0;
                 _logging.LogDebug("notification {0}", status ? "succeeded" : "failed");
+                _previousIPv6RedirectionFailed = !status;
                 return status;
             }
             return false;

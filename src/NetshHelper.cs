@@ -108,7 +108,7 @@ namespace Core {
 
 				var p = new Process();
 				p.OutputDataReceived += (sender, e) => StdOutReceived(sender, e, output);
-				p.ErrorDataReceived += (sender, e) => StdOutReceived(sender, e, output);
+				p.ErrorDataReceived += (sender, e) => StdErrReceived(sender, e, output);
 				p.StartInfo = startInfo; // setting read stdout and stderr redirects prevents this method from setting up valid .StartInfo() object
 				if (!p.Start()) {
 					logger.LogError("failed to start {0}", cmd);
@@ -146,11 +146,11 @@ namespace Core {
 		}
 
 		private static void StdErrReceived(object sender, DataReceivedEventArgs e, ListHolder output) {
-			output.Add(e.Data, 1);
+			output.Add(e.Data, 2);
 		}
 
 		private static void StdOutReceived(object sender, DataReceivedEventArgs e, ListHolder output) {
-			output.Add(e.Data, 2);
+			output.Add(e.Data, 1);
 		}
 
 		public bool setStaticDns6(string networkName, string dnsAddress, out int exitCode, out string[] outputLines) {
@@ -198,6 +198,8 @@ namespace Core {
 
 			var list = new List<string>(lines.Length);
 			foreach (var l in lines) {
+				if (l.Key == null)
+					continue;
 				if (1 == l.Value) {
 					_logger.LogDebug("[stdout]\t{0}", l.Key);
 				}
@@ -228,6 +230,8 @@ namespace Core {
 
 			List<string> list = new List<string>(lines.Length);
 			foreach (KeyValuePair<string, int> l in lines) {
+				if (l.Key == null)
+					continue;
 				if (1 == l.Value) {
 					_logger.LogDebug("[stdout]\t{0}", l.Key);
 				}
@@ -256,6 +260,8 @@ namespace Core {
 
 			List<string> list = new List<string>(lines.Length);
 			foreach (KeyValuePair<string, int> l in lines) {
+				if (l.Key == null)
+					continue;
 				if (1 == l.Value) {
 					_logger.LogDebug("[stdout]\t{0}", l.Key);
 				}

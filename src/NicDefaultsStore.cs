@@ -126,9 +126,10 @@ namespace Core
 
         public void Dispose()
         {
-            // This assumes a watcher was given. Unlike the constructor, it does not check for
-            // null.
-            _nicWatcher.AdapterChangeEvent -= AdapterChange_Callback;
+            if (_nicWatcher != null)
+            {
+                _nicWatcher.AdapterChangeEvent -= AdapterChange_Callback;
+            }
         }
 
         protected void LogNicDetails(string msg, Dictionary<string, NicDetails> details4, Dictionary<string, NicDetails> details6, HashSet<string> transientDnsAddresses4, HashSet<string> transientDnsAddresses6)
@@ -749,7 +750,7 @@ namespace Core
 			// notify observers if any
 			if (NicDefaultsChangedEvent == null)
 			{
-				return false;
+				return changed;
 			}
 			// Each handler is called on its own, so one that throws is logged and the rest still
 			// run.
@@ -875,11 +876,11 @@ namespace Core
             transientDnsAddresses = new HashSet<string>();
             Dictionary<string, NicDetails> map4 = new Dictionary<string, NicDetails>();
             Dictionary<string, NicDetails> map6 = new Dictionary<string, NicDetails>();
-            HashSet<string> transientDnsAddresses6 = new HashSet<string>();
+            HashSet<string> transientDnsAddresses4 = new HashSet<string>();
  
-            // The out parameter is filled with IPv4 transient addresses, because it is passed in
-            // the first slot. The IPv6 set is read into a local and discarded.
-            ReadNicDetailsFromDisk(file, ref transientDnsAddresses, ref transientDnsAddresses6, ref map4, ref map6);
+            // The out parameter takes the IPv6 transient addresses, passed in the second slot.
+            // The IPv4 set is read into a local and discarded.
+            ReadNicDetailsFromDisk(file, ref transientDnsAddresses4, ref transientDnsAddresses, ref map4, ref map6);
 
             return map6;
         }
@@ -895,8 +896,7 @@ namespace Core
         }
 
         /// <summary>
-        /// Returns true if any DNS set call here reported success. That flag is also passed as the
-        /// out argument to those calls, so the last call's output can overwrite an earlier result.
+        /// Returns true if any DNS set call here reported success.
         /// </summary>
         private bool RestoreNonPulseDefaultsIfNecessary(INetworkInterface[] nics)
         {
@@ -909,22 +909,21 @@ namespace Core
                     bool resetNeededV6 = false;
                     NicDetails details4Pulse = null, details6Pulse = null, details4 = null, details6 = null;
 
-                    // The IPv4 and IPv6 caches are indexed with no null check, so this needs both
-                    // families to be supported.
-                    if (_pulseCached4.ContainsKey(nic.Id))
+                    // The cache of an unsupported family is null and gives no entry.
+                    if (_pulseCached4 != null && _pulseCached4.ContainsKey(nic.Id))
                     {
                         details4Pulse = _pulseCached4[nic.Id];
                     }
-                    if (_pulseCached6.ContainsKey(nic.Id))
+                    if (_pulseCached6 != null && _pulseCached6.ContainsKey(nic.Id))
                     {
                         details6Pulse = _pulseCached6[nic.Id];
                     }
 
-                    if (_cached4.ContainsKey(nic.Id))
+                    if (_cached4 != null && _cached4.ContainsKey(nic.Id))
                     {
                         details4 = _cached4[nic.Id];
                     }
-                    if (_cached6.ContainsKey(nic.Id))
+                    if (_cached6 != null && _cached6.ContainsKey(nic.Id))
                     {
                         details6 = _cached6[nic.Id];
                     }
@@ -980,7 +979,7 @@ namespace Core
                                 // Only the first gateway address is passed to the DNS set call;
                                 // the second one is not used.
                                 var gatewayList = _net.GetGatewayAddresses(_logger, nic.Id, AddressFamily.InterNetwork, out gatewayAddress, out gateway2Address);
-                                if (_net.SetDns4(_logger, nic.Id, nic.Name, gatewayAddress, details4.dnsReg.ToArray(), details4.separator, true, out needToReset, gatewayList))
+                                if (_net.SetDns4(_logger, nic.Id, nic.Name, gatewayAddress, details4.dnsReg.ToArray(), details4.separator, true, out _, gatewayList))
                                 {
                                     needToReset = true;
                                 }
@@ -991,7 +990,7 @@ namespace Core
                                 string gatewayAddress = string.Empty;
                                 string gateway2Address = string.Empty;
                                 var gatewayList = _net.GetGatewayAddresses(_logger, nic.Id, AddressFamily.InterNetworkV6, out gatewayAddress, out gateway2Address);
-                                if (_net.SetDns6(_logger, nic.Id, nic.Name, gatewayAddress, details6.dnsReg.ToArray(), details6.separator, true, out needToReset, gatewayList))
+                                if (_net.SetDns6(_logger, nic.Id, nic.Name, gatewayAddress, details6.dnsReg.ToArray(), details6.separator, true, out _, gatewayList))
                                 {
                                     needToReset = true;
                                 }

@@ -70,10 +70,9 @@ namespace Core
             // source record; a null source list throws here.
             dns = new List<string>(other.dns);
             dnsReg = new List<string>(other.dnsReg);
-            // List.Remove drops only the first empty entry, so a copied list that held several
-            // blanks still holds the rest.
-            dns.Remove(string.Empty);
-            dnsReg.Remove(string.Empty);
+            // Every empty entry is dropped.
+            dns.RemoveAll(s => s == string.Empty);
+            dnsReg.RemoveAll(s => s == string.Empty);
             separator = other.separator;
         }
 
@@ -105,9 +104,9 @@ namespace Core
             if (nameservers != null)
             {
                 dnsReg.AddRange(nameservers);
-                // Only the first empty string is removed; a stored value like "a,,b" may split
-                // into more than one blank.
-                dnsReg.Remove(string.Empty);
+                // Every empty entry is removed; a stored value like "a,,b" may split into more
+                // than one blank.
+                dnsReg.RemoveAll(s => s == string.Empty);
             }
         }
 

@@ -22,7 +22,7 @@ namespace Core
     {
         public const string LocalHostV4 = "127.0.0.1";
         public const string LocalHostV6 = "::1";
-        static private System.DateTime NetworkChangedDateTime = System.DateTime.MinValue;
+        static internal System.DateTime NetworkChangedDateTime = System.DateTime.MinValue;
         static private System.DateTime lastCheckedHyperVAzureManagementScope = System.DateTime.MinValue;
 
         #region helper classes for network utilty
@@ -624,6 +624,10 @@ namespace Core
                     returnValue = false;
 
                 }
+                else
+                {
+                    key.Close();
+                }
             }
             return returnValue;
         }
@@ -730,7 +734,7 @@ namespace Core
             {
                 return false;
             }
-            if (s.StartsWith("2001:"))
+            if (addr.IsIPv6Teredo)
             {
                 return true;
             }
@@ -895,8 +899,8 @@ namespace Core
             if (!isHyperVAzureNIC)
             {
                 // The WMI adapter list is cached in queryCollection. It is re-queried only when
-                // NetworkChangedDateTime is at or after the previous query time. Both start at
-                // MinValue, so the first call always queries.
+                // NetworkChangedDateTime (set by NicWatcher at each adapter change) is at or after
+                // the previous query time. Both start at MinValue, so the first call always queries.
                 if (NetworkChangedDateTime >= lastCheckedHyperVAzureManagementScope)
                 {
                     lastCheckedHyperVAzureManagementScope = System.DateTime.Now;
@@ -951,11 +955,11 @@ namespace Core
             ManagementObjectCollection networkConfigs = networkConfig.GetInstances();
 
             string buf = "";
-            // All gateways are joined into one ", "-separated string and passed as a single
-            // DefaultIPGateway element with one cost metric of 1.
+            // The gateways are joined into one ", "-separated string for the log lines; each is
+            // passed as its own DefaultIPGateway element with a cost metric of 1.
             foreach (string gw in gatewayList)
             {
-                logger.LogVerbose("setGateway: Adding to Gateway list '{0}'\n", nicid, gw);
+                logger.LogVerbose("setGateway: Adding to Gateway list '{0}'\n", gw);
                 if (buf.Length > 0)
                 {
                     buf += ", ";
@@ -973,8 +977,8 @@ namespace Core
                 }
 
                 ManagementBaseObject newGateway = mo.GetMethodParameters("SetGateways");
-                newGateway["DefaultIPGateway"] = new string[] { buf };
-                newGateway["GatewayCostMetric"] = new int[] { 1 };
+                newGateway["DefaultIPGateway"] = gatewayList.ToArray();
+                newGateway["GatewayCostMetric"] = Enumerable.Repeat(1, gatewayList.Count).ToArray();
                 logger.LogVerbose("setGateway: setting gateway for '{0}' to '{1}'\n", nicid, buf);
                 mo.InvokeMethod("SetGateways", newGateway, null);
                 logger.LogVerbose("setGateway: set gateway for '{0}' to '{1}'\n", nicid, buf);

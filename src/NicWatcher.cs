@@ -250,9 +250,14 @@ namespace Core
                         try
                         {
                             LogTrace("waiting to notify...");
-                            // Monitor.Wait only returns on a pulse, so a PulseAll that happens
-                            // while this thread is running listeners, not waiting, is lost.
-                            Monitor.Wait(_notifyLock);
+                            // Monitor.Wait only returns on a pulse, so a change signalled while
+                            // this thread is running listeners, not waiting, is kept in
+                            // _notifyPending and handled without waiting.
+                            if (!_notifyPending)
+                            {
+                                Monitor.Wait(_notifyLock);
+                            }
+                            _notifyPending = false;
                             // The flag ends the retry loop; only the two caught exceptions cause
                             // another wait.
                             hadException = true;
@@ -311,6 +316,7 @@ namespace Core
             // update nic cache and determine if we should tell adapter change observers about the event
             lock (_lockObject)
             {
+                NicUtils.NetworkChangedDateTime = DateTime.Now;
                 // Keeps the last non-null list so the next enumeration can be compared with it for
                 // telemetry and reuse.
                 if (_nics != null)
@@ -370,6 +376,7 @@ namespace Core
                                 lock (_notifyLock)
                                 {
                                     _logger.LogInfo("raising delayed adapter change notification");
+                                    _notifyPending = true;
                                     Monitor.PulseAll(_notifyLock);
                                 }
                             });
@@ -384,6 +391,7 @@ namespace Core
                 }
                 // Wakes the notify thread for every change; if a transition is in progress the
                 // notify thread logs and drops this wakeup, and the delay thread raises it later.
+                _notifyPending = true;
                 Monitor.PulseAll(_notifyLock);
             }
         }
@@ -632,6 +640,8 @@ namespace Core
             {
                 pulseInTransition = PulseInTransition();
                 pulseIsActive = _pulseIsActive;
+                // Read before the rebuild, which moves _prevNics on to a changed list.
+                prevNics = _prevNics;
 
                 // A null cache means it was invalidated; watches are set before enumerating so a
                 // change during the enumeration still triggers another refresh.
@@ -654,7 +664,6 @@ namespace Core
                 
                 ignoredNics = _ignoredNics;
                 nics = _nics;
-                prevNics = _prevNics;
             }
 
             if(newNics)
@@ -812,6 +821,7 @@ namespace Core
         private const string PulseName = "Pulse Secure";
         private const string PulseDescription = "Juniper Networks Virtual Adapter";
         private readonly object _notifyLock = new object();
+        private bool _notifyPending = false;
         private Thread _delayedNotificationThread = null;
         private DateTime _notificationGate = DateTime.Now; // not gated until a gate is specified
 
