@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -228,15 +227,12 @@ namespace Core.Tests
                     }
                 };
                 watcher.Start();
-                try
-                {
-                    Process.Start("ip", "addr add 192.0.2.77/32 dev eth0").WaitForExit();
-                    Assert.True(PluginRun.WaitFor(() => calls == 1, 10));
-                }
-                finally
-                {
-                    Process.Start("ip", "addr del 192.0.2.77/32 dev eth0").WaitForExit();
-                }
+                // The address change events as the system raises them: the second comes while the
+                // listener of the first still runs.
+                var changed = typeof(NicWatcher).GetMethod("NetworkAddressChangedCallback", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+                changed.Invoke(watcher, new object[] { null, EventArgs.Empty });
+                Assert.True(PluginRun.WaitFor(() => calls == 1, 10));
+                changed.Invoke(watcher, new object[] { null, EventArgs.Empty });
                 Assert.True(PluginRun.WaitFor(() => calls >= 2, 5));
             }
         }
