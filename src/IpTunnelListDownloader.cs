@@ -318,7 +318,7 @@ namespace Core
                     if (i == 1)
                     {
                         _logger.LogError("{0}: download failed for {1}: {2}", _label, _listName, 
-                                                        content.Length < 100 ? content : content.Substring(0,100));
+                                                        (content ?? string.Empty).Length < 100 ? content : content.Substring(0,100));
                     }
                 }
 

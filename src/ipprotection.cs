@@ -1625,7 +1625,10 @@ namespace Core
                 });
 
                 // Both forwarding interfaces start as uint.MaxValue, meaning no tunnel interface,
-                // until the adapter watcher reports one.
+                // until the adapter watcher reports one; so do the fields, as a tunnel of an earlier
+                // enable is gone and its adapter event was not seen.
+                _umbrellaInterface4 = uint.MaxValue;
+                _umbrellaInterface6 = uint.MaxValue;
                 IpBlocking.Enable(_context, uint.MaxValue, uint.MaxValue);
 
                 // Default lists are applied only before any download has succeeded. This avoids

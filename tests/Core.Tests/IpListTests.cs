@@ -158,6 +158,13 @@ namespace Core.Tests
             Assert.False(got.ok);
             Assert.False(got.newData);
             Assert.Equal(good, got.data);
+
+            // A GET that gets no response fails the download; the old list is kept.
+            server.Body = null;
+            server.Headers["ETag"] = "e3";
+            got = DownloadV1(list);
+            Assert.False(got.ok);
+            Assert.Equal(good, got.data);
         }
 
         [Fact]
@@ -309,7 +316,8 @@ namespace Core.Tests
             {
                 headers = new Dictionary<string, string>(Headers);
                 serverResponseMessage = Body;
-                return true;
+                // A null body is a GET that got no response, as Transport gives it.
+                return Body != null;
             }
 
             public bool SendWebHEAD(string server, bool allowKeepAlive, out Dictionary<string, string> headers)
